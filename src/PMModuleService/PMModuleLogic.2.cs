@@ -9,7 +9,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
     /// <summary>
     /// 生产模块
     /// </summary>
-    public static class PMModuleLogic
+    public static partial class PMModuleLogic
     {
         /// <summary>
         /// 修改半检返修登记单

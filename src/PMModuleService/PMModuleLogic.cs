@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
+using Constant = Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Oracle.DataAccess.Client;
@@ -14,7 +15,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
     /// <summary>
     /// 生产管理模块业务逻辑
     /// </summary>
-    public static class PMModuleLogic
+    public static partial class PMModuleLogic
     {
         /// <summary>
         /// 获取注浆绑码查询数据

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.CMNModuleService;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
+using Constant = Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Oracle.DataAccess.Client;
 
 namespace Brisalin.LANLEVO.PRD.Service.PMModuleService

@@ -7,7 +7,6 @@ using System.Text;
 using Oracle.DataAccess.Client;
 
 using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;

@@ -8,7 +8,7 @@ using Brisalin.LANLEVO.PRD.WCF.DataModels;
 
 namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 {
-    public static class PMModuleLogic
+    public static partial class PMModuleLogic
     {
         /// <summary>
         /// 浇注报废查询

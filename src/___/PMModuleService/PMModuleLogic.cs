@@ -7,8 +7,6 @@ using Oracle.DataAccess.Client;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.CommonModuleService;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 {
     public static partial class PMModuleLogic

@@ -1,10 +1,7 @@
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
-using Brisalin.LANLEVO.PRD.Basics.BaseResources.Resources;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic.BusinessCommon;
 using Brisalin.LANLEVO.PRD.Service.CMNModuleService;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Oracle.DataAccess.Client;

@@ -3,13 +3,8 @@ using System.Data;
 using System.Linq;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.DataModels.PMModule;
-using Brisalin.LANLEVO.PRD.Service.Logic;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
-using Brisalin.LANLEVO.PRD.WCF.DataModels.BaseData;
-using Brisalin.LANLEVO.PRD.WCF.DataModels.PMModule;
 using Oracle.DataAccess.Client;
 
 namespace Brisalin.LANLEVO.PRD.Service.PMModuleService

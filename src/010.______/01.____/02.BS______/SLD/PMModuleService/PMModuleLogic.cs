@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.Utilities;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
 using Brisalin.LANLEVO.PRD.Service.CommonModuleLogic;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
@@ -17,7 +16,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
     /// <summary>
     /// PM模块的公共逻辑处理接口实现类
     /// </summary>
-    public static class PMModuleLogic
+    public static partial class PMModuleLogic
     {
         #region FPM0202 条码明细数据的逻辑处理
 

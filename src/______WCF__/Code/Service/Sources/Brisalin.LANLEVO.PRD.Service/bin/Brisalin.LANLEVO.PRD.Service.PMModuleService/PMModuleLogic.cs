@@ -2,11 +2,7 @@ using System;
 using System.Data;
 using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
 using Brisalin.LANLEVO.PRD.Basics.DataAccess;
-using Brisalin.LANLEVO.PRD.Basics.Utility;
 using Brisalin.LANLEVO.PRD.Service.DataModels;
-using Brisalin.LANLEVO.PRD.Service.DataModels.CMNDM;
-using Brisalin.LANLEVO.PRD.Service.DataModels.PMDM;
-using Brisalin.LANLEVO.PRD.Service.Logic.CMNModuleLogic;
 using Brisalin.LANLEVO.PRD.WCF.DataModels;
 using Oracle.DataAccess.Client;
 

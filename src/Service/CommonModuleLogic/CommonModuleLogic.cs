@@ -1,0 +1,24 @@
+using System;
+using Brisalin.LANLEVO.PRD.Basics.DataAccess;
+using Brisalin.LANLEVO.PRD.Service.CMNModuleService;
+using Brisalin.LANLEVO.PRD.Service.DataModels;
+
+namespace Brisalin.LANLEVO.PRD.Service.CommonModuleLogic
+{
+    /// <summary>
+    /// 公共业务逻辑
+    /// </summary>
+    public static class CommonModuleLogic
+    {
+        /// <summary>
+        /// 取得账套的账务日期
+        /// </summary>
+        /// <param name="conn">数据库事务</param>
+        /// <param name="user">用户信息</param>
+        /// <returns>账务日期</returns>
+        public static DateTime GetAccountDate(IDBTransaction conn, SUserInfo user)
+        {
+            return Convert.ToDateTime(CMNModuleLogic.GetAccountDate(conn, user));
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+
+namespace Brisalin.LANLEVO.PRD.WCF.DataModels
+{
+    /// <summary>
+    /// 注浆过磨管理（FPM0101）的搜索条件
+    /// </summary>
+    public class FPM0101_SE
+    {
+        /// <summary>成型线编码</summary>
+        public string GroutingLineCode { get; set; }
+
+        /// <summary>成型线名称</summary>
+        public string GroutingLineName { get; set; }
+
+        /// <summary>模具类型ID</summary>
+        public int? GMouldTypeID { get; set; }
+
+        /// <summary>注浆日期（开始）</summary>
+        public DateTime? GroutingDateBegin { get; set; }
+
+        /// <summary>注浆日期（结束）</summary>
+        public DateTime? GroutingDateEnd { get; set; }
+
+        /// <summary>注浆次数</summary>
+        public int? GroutingBatchNo { get; set; }
+
+        /// <summary>模具编码</summary>
+        public string GroutingMouldCode { get; set; }
+
+        /// <summary>产品编码</summary>
+        public string GoodsCode { get; set; }
+
+        /// <summary>产品名称</summary>
+        public string GoodsName { get; set; }
+
+        /// <summary>备注</summary>
+        public string Remarks { get; set; }
+
+        /// <summary>注浆标识</summary>
+        public string GroutingFlag { get; set; }
+
+        /// <summary>损坯标识</summary>
+        public string ScrapFlag { get; set; }
+
+        /// <summary>成型工号</summary>
+        public string GroutingUserCode { get; set; }
+
+        /// <summary>产品条码</summary>
+        public string BarCode { get; set; }
+
+        /// <summary>绑定条码标识</summary>
+        public string BarCodeFlag { get; set; }
+
+        /// <summary>交坯时间（开始）</summary>
+        public DateTime? DeliverTimeBegin { get; set; }
+
+        /// <summary>交坯时间（结束）</summary>
+        public DateTime? DeliverTimeEnd { get; set; }
+
+        /// <summary>交坯标识</summary>
+        public string DeliverFlag { get; set; }
+    }
+}
