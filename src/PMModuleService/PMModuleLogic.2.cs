@@ -455,7 +455,7 @@ values
         }
         public static ServiceResultEntity GetSemiReworkForPDAEdit(int semiReworkID, SUserInfo sUserInfo)
         {
-            return null;
+            return GetSemiReworkByID(semiReworkID, sUserInfo.UserCode);
         }
 
     }
