@@ -1,0 +1,40 @@
+using System;
+using System.Data;
+using Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant;
+using Brisalin.LANLEVO.PRD.Service.DataModels;
+using Brisalin.LANLEVO.PRD.Service.PMModuleService;
+using Brisalin.LANLEVO.PRD.WCF.DataModels;
+using Xunit;
+
+namespace PMModuleService.Tests
+{
+    public class J09_GroutingScrapReverseTests
+    {
+        [Fact]
+        public void ReverseThenRefuse()
+        {
+            SUserInfo user = TestDb.NewUser();
+            string barCode = J07Scrap.Detail(user);
+            int id = J07Scrap.Save(user, barCode);
+
+            ClientRequestEntity cre = new ClientRequestEntity();
+            cre.Properties["BarCode"] = barCode;
+            ServiceResultEntity sre = PMModuleLogic.ReverseGroutingScrapProduct(cre, user);
+            Assert.Equal(ServiceResultStatus.Execute, sre.Status);
+            Assert.Equal(2, sre.Result);
+            DataRow d = PMModuleLogic.GetGroutingDailyDetail(cre, user).Data.Tables[0].Rows[0];
+            Assert.Equal("0", d["ScrapFlag"]);
+            Assert.True(d["SReasonID"] is DBNull && d["ScrapType"] is DBNull && d["ScrapTime"] is DBNull && d["ScrapUser"] is DBNull);
+            DataRow s = TestDb.Query("SELECT BackOutFlag, BackOutUserID, BackOutUserCode, BackOutTime FROM TP_PM_GroutingScrapProduct WHERE ScrapProductID = " + id).Rows[0];
+            Assert.Equal("1", s["BackOutFlag"]);
+            Assert.Equal(user.UserID, Convert.ToInt32(s["BackOutUserID"]));
+            Assert.Equal(user.UserCode, s["BackOutUserCode"]);
+            Assert.False(s["BackOutTime"] is DBNull);
+
+            // 已撤销：不能再撤销
+            sre = PMModuleLogic.ReverseGroutingScrapProduct(cre, user);
+            Assert.Equal(-99, sre.Result);
+            Assert.Equal(ServiceResultStatus.ExecuteError1, sre.Status);
+        }
+    }
+}
