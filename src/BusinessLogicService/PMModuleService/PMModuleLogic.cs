@@ -187,7 +187,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                                           ,COUNT(icd.GBcheckedid) TCount
                                       FROM tp_pm_GBcheckeddetail icd
                                      WHERE icd.GBcheckedid = :GBcheckedid
-                                       AND icd.valueflag = '1') checked";
+                                       AND icd.valueflag = '1' GROUP BY icd.GBcheckedid) checked";
         OracleParameter[] oraParam = new OracleParameter[]{
                 new OracleParameter(":GBcheckedid",OracleDbType.Decimal,checkedID,ParameterDirection.Input)
                 ,new OracleParameter(":userid",OracleDbType.Decimal,sUserInfo.UserID,ParameterDirection.Input)
