@@ -159,7 +159,10 @@ namespace PMModuleService.Tests
             J11Rows.Gdd(u, c, ", " + g1 + ", " + l3);
             J11Rows.Gdd(u, c, ", " + g2 + ", " + l1);
             J11Rows.Gdd(u, c, ", " + g3 + ", " + l1);
-            TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET GroutingDate = TO_DATE('2024-01-01', 'yyyy-mm-dd') WHERE BarCode = '" + J11Rows.Gdd(u, c, ", " + g1 + ", " + l1) + "'");
+            foreach (string d in new[] { "2024-01-01", "2024-01-21" })
+            {
+                TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET GroutingDate = TO_DATE('" + d + "', 'yyyy-mm-dd') WHERE BarCode = '" + J11Rows.Gdd(u, c, ", " + g1 + ", " + l1) + "'");
+            }
             J11Rows.Gdd(u, c + ", DeliverFlag", ", " + g1 + ", " + l1 + ", '1'");
             J11Rows.Gdd(u, c + ", ScrapFlag", ", " + g1 + ", " + l1 + ", '1'");
             J11Rows.Gdd(u, c + ", ValueFlag", ", " + g1 + ", " + l1 + ", '0'");
