@@ -127,6 +127,7 @@ namespace Oracle.DataAccess.Client
                         row[cols[i]] = ReadValue(reader, i);
                     }
                     table.Rows.Add(row);
+                    row.AcceptChanges();
                     count++;
                 }
                 table.EndLoadData();
