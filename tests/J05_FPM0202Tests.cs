@@ -58,6 +58,26 @@ namespace PMModuleService.Tests
             Assert.Equal(ServiceResultStatus.DataBaseError, r3.Status);
         }
 
+        /// <summary>
+        /// 两条生产记录、两次替换：各列表每条记录只列一次（同一工号两条生产记录仍列两次）
+        /// </summary>
+        [Fact]
+        public void ListsDoNotRepeatAcrossJoins()
+        {
+            var u = TestDb.NewUser();
+            int d = J04Rows.Daily(u);
+            string b = "B" + d;
+            J04Rows.Detail(u, d, b, "1", "1");
+            TestDb.Exec("INSERT INTO TP_PM_ProductionData (ProductionDataID, BarCode, UserCode, AccountID) VALUES (" + TestDb.NextID() + ", '" + b + "', 'WA', " + u.AccountID + ")",
+                "INSERT INTO TP_PM_ProductionData (ProductionDataID, BarCode, UserCode, AccountID) VALUES (" + TestDb.NextID() + ", '" + b + "', 'WA', " + u.AccountID + ")",
+                "INSERT INTO TP_PM_BarCodeRecord (BarCode, NewBarCode, FinalBarCode, AccountID, CreateTime) VALUES ('O" + d + "', 'P" + d + "', '" + b + "', " + u.AccountID + ", TO_DATE('2024-05-06','YYYY-MM-DD'))",
+                "INSERT INTO TP_PM_BarCodeRecord (BarCode, NewBarCode, FinalBarCode, AccountID, CreateTime) VALUES ('P" + d + "', '" + b + "', '" + b + "', " + u.AccountID + ", TO_DATE('2024-05-07','YYYY-MM-DD'))");
+
+            DataRow row = PMModuleLogic.GetFPM0202SData(u, new FPM0202_SE { GroutingLineCode = "L" + d }).Data.Tables[0].Select("BarCode = '" + b + "'")[0];
+            Assert.Equal("WA,WA", row["WorkUserCodes"]);
+            Assert.Equal("O" + d + ",P" + d, row["BarCodeRecord"]);
+        }
+
         private static int Count(SUserInfo u, FPM0202_SE se)
         {
             var r = PMModuleLogic.GetFPM0202SData(u, se);

@@ -70,6 +70,21 @@ namespace PMModuleService.Tests
             Assert.Single(PMModuleLogic.GetFPM0203SData(v, b).Data.Tables[0].Rows.Cast<DataRow>());
         }
 
+        /// <summary>
+        /// 结束日期：次日零点的替换记录不在内
+        /// </summary>
+        [Fact]
+        public void DateEndExcludesNextMidnight()
+        {
+            var u = TestDb.NewUser();
+            int d = Piece(u);
+            Assert.Equal(ServiceResultStatus.Success, Replace(u, "B" + d, "N" + d).Status);
+            TestDb.Exec("UPDATE TP_PM_BarCodeRecord SET CreateTime = TO_DATE('" + DateTime.Today.AddDays(1).ToString("yyyy-MM-dd") + "','YYYY-MM-DD') WHERE NewBarCode = 'N" + d + "'");
+
+            var r = PMModuleLogic.GetFPM0203SData(u, new FPM0203_SE { GroutingLineCode = "L" + d, DateEnd = DateTime.Today });
+            Assert.Equal(ServiceResultStatus.DataBaseError, r.Status);
+        }
+
         [Fact]
         public void Refusals()
         {

@@ -36,5 +36,27 @@ namespace PMModuleService.Tests
             Assert.Equal(-99, sre.Result);
             Assert.Equal(ServiceResultStatus.ExecuteError1, sre.Status);
         }
+
+        /// <summary>
+        /// 撤销后再报损、再撤销：只撤销未撤销的记录，之前的撤销记录不变
+        /// </summary>
+        [Fact]
+        public void ReverseAgainKeepsEarlierReversal()
+        {
+            SUserInfo user = TestDb.NewUser();
+            string barCode = J07Scrap.Detail(user);
+            int first = J07Scrap.Save(user, barCode);
+            ClientRequestEntity cre = new ClientRequestEntity();
+            cre.Properties["BarCode"] = barCode;
+            PMModuleLogic.ReverseGroutingScrapProduct(cre, user);
+            TestDb.Exec("UPDATE TP_PM_GroutingScrapProduct SET BackOutTime = TO_DATE('2024-05-08','YYYY-MM-DD') WHERE ScrapProductID = " + first);
+            J07Scrap.Save(user, barCode);
+
+            SUserInfo other = new SUserInfo { UserID = TestDb.NextID(), UserCode = "R" + first, AccountID = user.AccountID };
+            Assert.Equal(2, PMModuleLogic.ReverseGroutingScrapProduct(cre, other).Result);
+            DataRow s = TestDb.Query("SELECT BackOutUserID, BackOutTime FROM TP_PM_GroutingScrapProduct WHERE ScrapProductID = " + first).Rows[0];
+            Assert.Equal(user.UserID, Convert.ToInt32(s["BackOutUserID"]));
+            Assert.Equal(new DateTime(2024, 5, 8), s["BackOutTime"]);
+        }
     }
 }

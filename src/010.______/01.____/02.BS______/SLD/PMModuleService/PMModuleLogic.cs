@@ -240,21 +240,17 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                           + "       IP.ProcedureTime,"
                           + "       GDD.IsPublicBody,"
                           + "       GDD.DeliverTime AS DMCreateTime,"
-                          + "       listagg(to_char(PDW.UserCode), ',')  within GROUP(ORDER BY PDW.ProductionDataID)  AS WorkUserCodes,"
-                          + "       listagg(to_char(BCR.BarCode), ',')  within GROUP(ORDER BY BCR.CREATETIME)  AS BarCodeRecord "
+                          + "       (SELECT listagg(to_char(PDW.UserCode), ',')  within GROUP(ORDER BY PDW.ProductionDataID) FROM TP_PM_ProductionData PDW WHERE PDW.BarCode = GDD.BarCode AND PDW.ValueFlag = '" + 1 + "')  AS WorkUserCodes,"
+                          + "       (SELECT listagg(to_char(BCR.BarCode), ',')  within GROUP(ORDER BY BCR.CREATETIME) FROM TP_PM_BarCodeRecord BCR WHERE BCR.FinalBarCode = GDD.BarCode)  AS BarCodeRecord "
                           + " FROM TP_PM_GroutingDaily GD INNER JOIN TP_PM_GroutingDailyDetail GDD"
                           + "    ON GD.GroutingDailyID = GDD.GroutingDailyID INNER JOIN TP_MST_GMouldType GMT"
                           + "    ON GD.GMouldTypeID = GMT.GMouldTypeID INNER JOIN TP_SYS_GMouldStatus GMS"
                           + "    ON GMS.GMouldStatusID = GDD.GMouldStatus"
-                          + "  LEFT JOIN TP_PM_BarCodeRecord BCR"
-                          + "    ON BCR.FinalBarCode = GDD.BarCode"
                           + "  LEFT JOIN TP_PM_InProduction IP"
                           + "    ON IP.BarCode = GDD.BarCode"
                           + "  LEFT JOIN TP_PC_Procedure P"
                           + "    ON P.ProcedureID = IP.ProcedureID"
-                          + "  LEFT JOIN TP_PM_ProductionData PDW"
-                          + "    ON PDW.BarCode = GDD.BarCode"
-                          + "   AND PDW.ValueFlag = '" + 1 + "' WHERE GD.AccountID = :AccountID"
+                          + "  WHERE GD.AccountID = :AccountID"
                           + "   AND GD.ValueFlag = '" + 1 + "'"
                           + "   AND LENGTH(GDD.BarCode) > 0";
 
@@ -434,7 +430,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     }
                     if (se.DateEnd.HasValue)
                     {
-                        sqlSB.Append(" AND BCR.CreateTime <= :DateEnd");
+                        sqlSB.Append(" AND BCR.CreateTime < :DateEnd");
                         paraList.Add(new OracleParameter(":DateEnd", OracleDbType.Date, se.DateEnd.Value.AddDays(1), ParameterDirection.Input));
                     }
                     if (!string.IsNullOrEmpty(se.GroutingLineCode))

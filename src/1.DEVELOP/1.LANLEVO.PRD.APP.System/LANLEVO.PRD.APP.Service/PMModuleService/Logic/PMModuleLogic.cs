@@ -53,7 +53,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
       ,BackOutTime     = :in_BackOutTime
       ,BackOutUserID   = :in_BackOutUserID
       ,BackOutUserCode = :in_BackOutUserCode
- WHERE BarCode = :in_BarCode";
+ WHERE BackOutFlag = '0' AND BarCode = :in_BarCode";
                 oparams = new OracleParameter[]{
                     new OracleParameter(":in_BarCode",OracleDbType.NVarchar2,cre.Properties["BarCode"],ParameterDirection.Input)
                     ,new OracleParameter(":in_BackOutFlag",OracleDbType.Int32, 1, ParameterDirection.Input)
