@@ -137,6 +137,13 @@ namespace PMModuleService.Tests
             Assert.Empty(PMModuleLogic.GetAllGBCheckList(u, J11Rows.Cre()).Data.Tables[0].Rows);
             Assert.Equal(ServiceResultStatus.Other, PMModuleLogic.DisableGBChecked(u, J11Rows.Cre("CheckedID", id)).Status);
             Assert.Equal(ServiceResultStatus.Other, PMModuleLogic.DisableGBChecked(u, J11Rows.Cre("CheckedID", TestDb.NextID())).Status);
+
+            // 账务日期未设定的账套：盘点单照常创建，账务日期为空
+            SUserInfo n = TestDb.NewUser();
+            J11Rows.Staff(n);
+            string b2 = J11Rows.Gdd(n);
+            Assert.Equal(new[] { b2 }, J11Rows.Barcodes(J11Rows.NewCheck(n)));
+            Assert.Equal(DBNull.Value, PMModuleLogic.GetGBCheckedList(n, null).Data.Tables[0].Rows[0]["AccountDate"]);
         }
 
         [Fact]

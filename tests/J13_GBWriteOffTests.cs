@@ -72,11 +72,14 @@ namespace PMModuleService.Tests
             SUserInfo u = J11Rows.User();
             string b1 = J11Rows.Gdd(u), b2 = J11Rows.Gdd(u), b3 = J11Rows.Gdd(u);
             int id = J11Rows.NewCheck(u);
-            PMModuleLogic.SaveClearGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcodes", b1 + "," + b3));
+            string outside = J11Rows.Gdd(u);
+            PMModuleLogic.UpdateGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcode", b2));
+            PMModuleLogic.SaveClearGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcodes", b1 + "," + b2 + "," + b3 + "," + outside));
             Assert.Equal(new[] { b1, b3 }, J11Rows.Barcodes(id, " AND GBCheckedFlag = 3 AND CheckedUserID = " + u.UserID));
-            Assert.Equal(new[] { b2 }, J11Rows.Barcodes(id, " AND GBCheckedFlag = 0"));
+            Assert.Equal(new[] { b2 }, J11Rows.Barcodes(id, " AND GBCheckedFlag = 1"));
             Assert.Equal("1", Gdd(b1)["ScrapFlag"]);
             Assert.Equal("0", Gdd(b2)["ScrapFlag"]);
+            Assert.Equal("0", Gdd(outside)["ScrapFlag"]);
         }
     }
 }

@@ -78,6 +78,10 @@ namespace PMModuleService.Tests
             Assert.Equal(0L, TestDb.Scalar($"SELECT COUNT(*) FROM TP_PM_SemiRework WHERE BarCode = '{bc}'"));
 
             int srid = J15Rework.Add(bc, rp, user);
+            var other = TestDb.NewUser();
+            other.AccountID = user.AccountID;
+            e.SemiReworkID = srid;
+            Assert.Equal(-7, PMModuleLogic.EditSemiRework(e, other).Result);
             Assert.Equal(1, edit(srid));
             Assert.Equal(-6, edit(srid));
             Assert.Equal(-6, cancel(srid));

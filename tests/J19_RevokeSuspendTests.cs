@@ -26,6 +26,8 @@ namespace PMModuleService.Tests
             Assert.Equal(new[] { id + "", "包装", "待定", u.UserCode, "成检" },
                 J18Rows.Vals(t.Rows[1], "groutingdailydetailid", "suspendprocedurename", "remarks", "createusercode", "procedurename"));
 
+            Assert.Empty(PMModuleLogic.GetSuspendProduct(J18Rows.User(), b).Data.Tables[0].Rows);
+
             PMModuleLogic.DeleteSuspendProduct(v, new[] { p2 }, new[] { id });
             Assert.Equal(new[] { p1 + "" }, J18Rows.Col(PMModuleLogic.GetSuspendProduct(u, b).Data.Tables[0], "suspendprocedureid"));
             var revoked = TestDb.Query("SELECT SuspendProcedureID, RevokeUserID FROM TP_PM_ProductSuspendRecord WHERE RevokeTime IS NOT NULL AND GroutingDailyDetailID = " + id);

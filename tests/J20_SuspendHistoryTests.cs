@@ -23,6 +23,8 @@ namespace PMModuleService.Tests
             PMModuleLogic.SaveSuspendProduct(u, new[] { p }, new[] { id1 }, "甲" + prefix);
             PMModuleLogic.SaveSuspendProduct(u, new[] { p }, new[] { id2 }, "乙" + prefix);
             PMModuleLogic.DeleteSuspendProduct(v, new[] { p }, new[] { id1 });
+            var w = J18Rows.User();
+            PMModuleLogic.SaveSuspendProduct(w, new[] { J18Rows.Proc(w, J18Rows.Line(w), "成检") }, new[] { J18Rows.Piece(w, prefix + "3", deliver: "0") }, "丙" + prefix);
 
             Func<Hashtable, ServiceResultEntity> get = h => PMModuleLogic.GetAllSuspendProduct(u, J18Rows.Cre(h));
             var t = get(new Hashtable { ["barcode"] = prefix }).Data.Tables[0];

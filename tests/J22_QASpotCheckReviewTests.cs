@@ -50,6 +50,9 @@ namespace PMModuleService.Tests
                 ["ProcedureID"] = -4, ["ProcedureName"] = "损坯", ["CheckTime"] = new DateTime(2020, 1, 1, 10, 0, 0) });
             PMModuleLogic.SaveQASpotCheck(v, new Dictionary<string, object> { ["GroutingDailyDetailID"] = id2, ["Remarks"] = "乙" + prefix,
                 ["ProcedureID"] = -4, ["ProcedureName"] = "损坯", ["CheckTime"] = new DateTime(2020, 1, 3, 10, 0, 0) });
+            var w = J18Rows.User();
+            PMModuleLogic.SaveQASpotCheck(w, new Dictionary<string, object> { ["GroutingDailyDetailID"] = J18Rows.Piece(w, prefix + "3"), ["Remarks"] = "丙" + prefix,
+                ["ProcedureID"] = -4, ["ProcedureName"] = "损坯", ["CheckTime"] = new DateTime(2020, 1, 3, 10, 0, 0) });
 
             var cases = new (Hashtable, string[])[]
             {

@@ -121,6 +121,12 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
  where SemiReworkID = :SemiReworkID";
                     db.ExecuteNonQuery(strSql, oracleParametersA);
                 }
+                else
+                {
+                    result.Result = -7;
+                    result.Message = "条码[" + barocde + "]不是本人登记的半检返修，不可编辑";
+                    return result;
+                }
                 //5.0 创建半检返修记录
                 strSql = "select SEQ_PM_SemiRework_ID.nextval from dual";
                 object semiReworkID = db.GetSqlResultToObj(strSql, null);

@@ -94,11 +94,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
       ,gdd.ScrapType     = 2
  WHERE gdd.scrapflag = '0'
    AND gdd.deliverflag = '0'
-   AND gdd.barcode = :barcode";
+   AND gdd.barcode = :barcode
+   AND exists (select 1 from tp_pm_gbcheckeddetail gbcd where gbcd.GBCheckedID = :CheckedID and gbcd.gbcheckedflag = '0' and gbcd.barcode = gdd.barcode)";
 
             oraParam = new OracleParameter[]{
               new OracleParameter(":barcode",OracleDbType.Varchar2,item,ParameterDirection.Input)
                 ,new OracleParameter(":UserID",OracleDbType.Decimal,sUserInfo.UserID,ParameterDirection.Input)
+                ,new OracleParameter(":CheckedID",OracleDbType.Decimal,checkedID,ParameterDirection.Input)
                 };
 
             resultCount += dbTransaction.ExecuteNonQuery(oraSqlstr, oraParam);

@@ -15,10 +15,11 @@ namespace Brisalin.LANLEVO.PRD.Service.CommonModuleLogic
         /// </summary>
         /// <param name="conn">数据库事务</param>
         /// <param name="user">用户信息</param>
-        /// <returns>账务日期</returns>
-        public static DateTime GetAccountDate(IDBTransaction conn, SUserInfo user)
+        /// <returns>账务日期（未设定时为null）</returns>
+        public static DateTime? GetAccountDate(IDBTransaction conn, SUserInfo user)
         {
-            return Convert.ToDateTime(CMNModuleLogic.GetAccountDate(conn, user));
+            object accountDate = CMNModuleLogic.GetAccountDate(conn, user);
+            return accountDate == null || accountDate == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(accountDate);
         }
     }
 }

@@ -90,7 +90,7 @@ VALUES
                 {
 
                     string vgbcheckno = string.Format("GBC{0}", DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    DateTime vaccountdate = Brisalin.LANLEVO.PRD.Service.CommonModuleLogic.CommonModuleLogic.GetAccountDate(dbTran, sUserInfo);
+                    DateTime? vaccountdate = Brisalin.LANLEVO.PRD.Service.CommonModuleLogic.CommonModuleLogic.GetAccountDate(dbTran, sUserInfo);
 
 
                     #region 创建打胶盘点单
@@ -539,6 +539,8 @@ VALUES
                 }
                 if (rowcnt == 0)
                 {
+                    sre.Status = Constant.ServiceResultStatus.Other;
+                    sre.OtherStatus = -1;
                     dbTran.Rollback();
                     dbTran.Disconnect();
                 }

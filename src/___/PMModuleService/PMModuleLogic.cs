@@ -185,8 +185,10 @@ VALUES
  inner join tp_mst_user u
     on u.userid = qa.createuserid
  where qa.valueflag = '1'
+   and qa.accountid = :accountid
 ";
                 sp = new List<OracleParameter>();
+                sp.Add(new OracleParameter(":accountid", OracleDbType.Int32, user.AccountID, ParameterDirection.Input));
                 if (!String.IsNullOrEmpty(cre.Properties["barcode"] + ""))
                 {
                     sql += "   and instr(gdd.barcode, :barcode) > 0\n";
@@ -277,8 +279,10 @@ VALUES
   left join tp_pc_procedure inpp
     on inp.procedureid = inpp.procedureid
  where qa.valueflag = '1'
+   and qa.accountid = :accountid
 ";
                 sp = new List<OracleParameter>();
+                sp.Add(new OracleParameter(":accountid", OracleDbType.Int32, user.AccountID, ParameterDirection.Input));
                 if (!String.IsNullOrEmpty(cre.Properties["barcode"] + ""))
                 {
                     sql += "   and instr(gdd.barcode, :barcode) > 0\n";

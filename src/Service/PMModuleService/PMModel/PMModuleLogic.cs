@@ -390,7 +390,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 new OracleParameter(":userID", OracleDbType.Int32, userID, ParameterDirection.Input)
             };
             DataSet resultDs = oracleTrConn.GetSqlResultToDs(commandText, parms);
-            if (resultDs != null && resultDs.Tables[0].Rows.Count > 0)
+            if (resultDs != null && resultDs.Tables[0].Rows.Count > 0 && resultDs.Tables[0].Rows[0]["ClassesSettingID"] != DBNull.Value)
             {
                 return Convert.ToInt32(resultDs.Tables[0].Rows[0]["ClassesSettingID"]);
             }

@@ -451,8 +451,10 @@ VALUES
   LEFT JOIN  tp_sys_goodsleveltype glt 
     ON glt.goodsleveltypeid = spp.goodsleveltypeid
  WHERE gdd.barcode = :barcode
+   AND ps.accountid = :accountid
  ORDER BY sp.displayno";
                 IDataParameter[] parameter = new OracleParameter[]{
+                    new OracleParameter(":accountid",OracleDbType.Int32,user.AccountID,ParameterDirection.Input),
                     new OracleParameter(":barcode",OracleDbType.NVarchar2,barcode,ParameterDirection.Input)
                 };
                 var dataset = db.GetSqlResultToDs(sql, parameter);
@@ -604,8 +606,10 @@ VALUES
    AND (:remarks IS NULL OR INSTR(PSR.REMARKS, :remarks) > 0)
    AND (:datefrom IS NULL OR PSR.CREATETIME >= :datefrom)
    AND (:dateend is null or psr.createtime <= :dateend)
+   AND PSR.ACCOUNTID = :accountid
  ORDER BY GDD.BARCODE, SP.DISPLAYNO";
                 IDataParameter[] parameter = new OracleParameter[]{
+                    new OracleParameter(":accountid",OracleDbType.Int32,user.AccountID,ParameterDirection.Input),
                     new OracleParameter(":barcode",OracleDbType.NVarchar2,cre.Properties["barcode"],ParameterDirection.Input),
                     new OracleParameter(":remarks",OracleDbType.NVarchar2,cre.Properties["remarks"],ParameterDirection.Input),
                     new OracleParameter(":datefrom",OracleDbType.Date,cre.Properties["datefrom"],ParameterDirection.Input),
