@@ -61,9 +61,9 @@ namespace PMModuleService.Tests
             Assert.Equal(1, Count(u, new FPM0101_SE { DeliverTimeBegin = d, DeliverTimeEnd = d }));
 
             ServiceResultEntity r = PMModuleLogic.GetFPM0101SData(u, new FPM0101_SE { BarCode = "NONE" });
-            Assert.Equal(ServiceResultStatus.数据未找到, r.Status);
+            Assert.Equal(ServiceResultStatus.NoData, r.Status);
             Assert.Null(r.Data);
-            Assert.Equal(ServiceResultStatus.数据未找到, PMModuleLogic.GetFPM0101SData(u, "0").Status);
+            Assert.Equal(ServiceResultStatus.NoData, PMModuleLogic.GetFPM0101SData(u, "0").Status);
 
             // 只有某条成型线权限的用户只看到该线的记录
             SUserInfo other = new SUserInfo { UserID = TestDb.NextID(), AccountID = u.AccountID };

@@ -38,7 +38,7 @@ namespace PMModuleService.Tests
             ds.Tables[1].Rows[1]["GroutingFlag"] = "0";
             ds.Tables[1].Rows[1]["Remarks"] = "模具修理";
             ServiceResultEntity saved = PMModuleLogic.SetFPM0102Data(u, today, ds);
-            Assert.Equal(ServiceResultStatus.Successed, saved.Status);
+            Assert.Equal(ServiceResultStatus.Succeed, saved.Status);
 
             DataTable rows = PMModuleLogic.GetFPM0101SData(u, (string)saved.Result).Data.Tables[0];
             Assert.Equal(2, rows.Rows.Count);
@@ -75,7 +75,7 @@ namespace PMModuleService.Tests
             m["GroutingFlag"] = "0";
             m["NoGroutingRreason"] = reason;
             m["Remarks"] = "改";
-            Assert.Equal(ServiceResultStatus.Successed, PMModuleLogic.SetFPM0102Data(u, null, edit.Data).Status);
+            Assert.Equal(ServiceResultStatus.Succeed, PMModuleLogic.SetFPM0102Data(u, null, edit.Data).Status);
 
             DataTable q = PMModuleLogic.GetFPM0101SData(u, ids).Data.Tables[0];
             Assert.Equal("0", q.Rows[0]["GroutingFlag"]);
@@ -123,8 +123,8 @@ namespace PMModuleService.Tests
         {
             SUserInfo u = J0Seed.User(false);
             int line = J0Seed.Line(u, "D" + u.UserID);
-            Assert.Equal(ServiceResultStatus.OracleCodeDBException, PMModuleLogic.GetFPM0102_GroutingLine(u, null, line.ToString()).Status);
-            Assert.Equal(ServiceResultStatus.系统账套日期未设定, PMModuleLogic.GetFPM0102IData(u, -1).Status);
+            Assert.Equal(ServiceResultStatus.DBDataException, PMModuleLogic.GetFPM0102_GroutingLine(u, null, line.ToString()).Status);
+            Assert.Equal(ServiceResultStatus.FailedCauseInOutAccount, PMModuleLogic.GetFPM0102IData(u, -1).Status);
             TestDb.Exec(J0Seed.Ins("TP_MST_Account", "AccountID", u.AccountID));
             DataSet ds = Load(u, null, line.ToString());
             TestDb.Exec("DELETE FROM TP_MST_Account WHERE AccountID = " + u.AccountID);

@@ -72,7 +72,7 @@ namespace PMModuleService.Tests
             r.Data.Tables[1].Rows[0]["BarCode"] = used;
             r.Data.Tables[1].Rows[1]["BarCode"] = "J3C" + u.UserID;
             ServiceResultEntity s = PMModuleLogic.SetFPM0103Data(u, r.Data);
-            Assert.Equal(ServiceResultStatus.Failure, s.Status);
+            Assert.Equal(ServiceResultStatus.Other, s.Status);
             Assert.Equal(1, s.OtherStatus);
             Assert.EndsWith(Environment.NewLine + used, s.Message);
             Assert.Null(Status("J3C" + u.UserID));
@@ -84,7 +84,7 @@ namespace PMModuleService.Tests
             Assert.Equal(ServiceResultStatus.NoData, PMModuleLogic.GetFPM0103Data(u, 0).Status);
             TestDb.Exec("DELETE FROM TP_MST_ScrapReason WHERE AccountID = " + u.AccountID);
             r = PMModuleLogic.GetFPM0103Data(u, daily);
-            Assert.Equal(ServiceResultStatus.Failure, r.Status);
+            Assert.Equal(ServiceResultStatus.Other, r.Status);
             Assert.Equal(3, r.OtherStatus);
         }
     }

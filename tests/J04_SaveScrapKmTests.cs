@@ -95,7 +95,7 @@ namespace PMModuleService.Tests
 
             // a报损，b未修改（跳过）
             var r = PMModuleLogic.SaveScrapKm(Request(d, TimeStamp(d), (a, "1"), (b, null)), u);
-            Assert.Equal(ServiceResultStatus.Success, r.Status);
+            Assert.Equal(ServiceResultStatus.Succeed, r.Status);
             Assert.Null(r.Result);
             DataRow ra = Row(a);
             Assert.Equal("1", ra["ScrapFlag"]);
@@ -126,14 +126,14 @@ namespace PMModuleService.Tests
 
             // 缺表、空表
             var r = PMModuleLogic.SaveScrapKm(new ClientRequestEntity { Data = new DataSet() }, u);
-            Assert.Equal(ServiceResultStatus.PassValueIsNullOrEmpty, r.Status);
+            Assert.Equal(ServiceResultStatus.InvalidParam, r.Status);
             var empty = Request(d, ts);
             r = PMModuleLogic.SaveScrapKm(empty, u);
-            Assert.Equal(ServiceResultStatus.PassValueIsNullOrEmpty, r.Status);
+            Assert.Equal(ServiceResultStatus.InvalidParam, r.Status);
 
             // 时间戳已变更
             r = PMModuleLogic.SaveScrapKm(Request(d, ((DateTime)ts).AddSeconds(-1), (ok, "1")), u);
-            Assert.Equal(ServiceResultStatus.OpTimestampInvalid, r.Status);
+            Assert.Equal(ServiceResultStatus.Modified, r.Status);
             Assert.Equal("0", Row(ok)["ScrapFlag"]);
 
             // 明细不在本账套：不提交

@@ -55,7 +55,7 @@ namespace PMModuleService.Tests
 
             // 其他账套看不到
             var r3 = PMModuleLogic.GetFPM0202SData(TestDb.NewUser(), new FPM0202_SE { BarCode = b1 });
-            Assert.Equal(ServiceResultStatus.DataBaseError, r3.Status);
+            Assert.Equal(ServiceResultStatus.DBDataException, r3.Status);
         }
 
         /// <summary>

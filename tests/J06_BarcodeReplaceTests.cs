@@ -38,7 +38,7 @@ namespace PMModuleService.Tests
             string b = "B" + d, n = "N" + d;
 
             var r = Replace(u, b, n, "G" + d);
-            Assert.Equal(ServiceResultStatus.Success, r.Status);
+            Assert.Equal(ServiceResultStatus.Succeed, r.Status);
             Assert.Equal(0, r.OtherStatus);
 
             r = PMModuleLogic.GetFPM0203SData(u, new FPM0203_SE { DateBegin = DateTime.Today, GroutingLineCode = "L" + d, Remarks = "R" + n });
@@ -49,7 +49,7 @@ namespace PMModuleService.Tests
             Assert.Equal("PN" + d, row["ProcedureName"]);
             Assert.Equal("G" + d, row["GoodsCode"]);
             Assert.Equal("S" + d, row["GMouldStatusName"]);
-            Assert.Equal(ServiceResultStatus.DataBaseError, PMModuleLogic.GetFPM0203SData(u, new FPM0203_SE { DateBegin = DateTime.Today.AddDays(1) }).Status);
+            Assert.Equal(ServiceResultStatus.DBDataException, PMModuleLogic.GetFPM0203SData(u, new FPM0203_SE { DateBegin = DateTime.Today.AddDays(1) }).Status);
 
             // 原条码再次替换：已被替换为新条码
             r = Replace(u, b, "X" + d);
@@ -58,14 +58,14 @@ namespace PMModuleService.Tests
             Assert.Equal("原产品条码已被替换为（" + n + ")", r.Message);
 
             // 新条码再替换：原条码的记录仍可按原条码查到
-            Assert.Equal(ServiceResultStatus.Success, Replace(u, n, "M" + d).Status);
+            Assert.Equal(ServiceResultStatus.Succeed, Replace(u, n, "M" + d).Status);
             r = PMModuleLogic.GetFPM0203SData(u, b);
             Assert.Equal(n, Assert.Single(r.Data.Tables[0].Rows.Cast<DataRow>())["NewBarCode"]);
             Assert.Equal(2, PMModuleLogic.GetFPM0203SData(u, new FPM0203_SE { GroutingLineCode = "L" + d }).Data.Tables[0].Rows.Count);
 
             // 其他用户：没有数据权限看不到，有替换人的权限（类型4）可以看到
             var v = new SUserInfo { UserID = TestDb.NextID(), UserCode = "V", AccountID = u.AccountID };
-            Assert.Equal(ServiceResultStatus.DataBaseError, PMModuleLogic.GetFPM0203SData(v, b).Status);
+            Assert.Equal(ServiceResultStatus.DBDataException, PMModuleLogic.GetFPM0203SData(v, b).Status);
             TestDb.Exec("INSERT INTO TP_MST_UserPurview (UserID, PurviewType, PurviewID) VALUES (" + v.UserID + ", 4, " + u.UserID + ")");
             Assert.Single(PMModuleLogic.GetFPM0203SData(v, b).Data.Tables[0].Rows.Cast<DataRow>());
         }
@@ -78,11 +78,11 @@ namespace PMModuleService.Tests
         {
             var u = TestDb.NewUser();
             int d = Piece(u);
-            Assert.Equal(ServiceResultStatus.Success, Replace(u, "B" + d, "N" + d).Status);
+            Assert.Equal(ServiceResultStatus.Succeed, Replace(u, "B" + d, "N" + d).Status);
             TestDb.Exec("UPDATE TP_PM_BarCodeRecord SET CreateTime = TO_DATE('" + DateTime.Today.AddDays(1).ToString("yyyy-MM-dd") + "','YYYY-MM-DD') WHERE NewBarCode = 'N" + d + "'");
 
             var r = PMModuleLogic.GetFPM0203SData(u, new FPM0203_SE { GroutingLineCode = "L" + d, DateEnd = DateTime.Today });
-            Assert.Equal(ServiceResultStatus.DataBaseError, r.Status);
+            Assert.Equal(ServiceResultStatus.DBDataException, r.Status);
         }
 
         [Fact]
@@ -94,9 +94,9 @@ namespace PMModuleService.Tests
             J04Rows.Detail(u, d, "U" + d, "1", "1");
 
             // 条码为空或相同
-            Assert.Equal(ServiceResultStatus.ParamError, Replace(u, " ", "N" + d).Status);
-            Assert.Equal(ServiceResultStatus.ParamError, Replace(u, b, "").Status);
-            Assert.Equal(ServiceResultStatus.ParamError, Replace(u, b, b).Status);
+            Assert.Equal(ServiceResultStatus.InvalidParam, Replace(u, " ", "N" + d).Status);
+            Assert.Equal(ServiceResultStatus.InvalidParam, Replace(u, b, "").Status);
+            Assert.Equal(ServiceResultStatus.InvalidParam, Replace(u, b, b).Status);
 
             // 存储过程的拒绝：OtherStatus与消息
             var r = Replace(u, "Z" + d, "N" + d);

@@ -34,7 +34,7 @@ namespace PMModuleService.Tests
             // 已撤销：不能再撤销
             sre = PMModuleLogic.ReverseGroutingScrapProduct(cre, user);
             Assert.Equal(-99, sre.Result);
-            Assert.Equal(ServiceResultStatus.ExecuteError1, sre.Status);
+            Assert.Equal(ServiceResultStatus.Other, sre.Status);
         }
 
         /// <summary>

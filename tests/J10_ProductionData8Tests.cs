@@ -68,7 +68,7 @@ namespace PMModuleService.Tests
 
             // 日期范围外：没有数据
             sre = Query(user, pB, null, 7);
-            Assert.Equal(ServiceResultStatus.SelectListIsNullOrEmpty, sre.Status);
+            Assert.Equal(ServiceResultStatus.NoData, sre.Status);
             Assert.Equal(0, sre.Data.Tables[0].Rows.Count);
         }
     }

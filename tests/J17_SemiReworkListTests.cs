@@ -16,7 +16,7 @@ namespace PMModuleService.Tests
         public void ListsValidReworksNewestFirst()
         {
             var user = TestDb.NewUser();
-            Assert.Equal(ServiceResultStatus.ErrorDataNotExist, PMModuleLogic.GetSemiRework(new ClientRequestEntity(), user).Status);
+            Assert.Equal(ServiceResultStatus.NoData, PMModuleLogic.GetSemiRework(new ClientRequestEntity(), user).Status);
 
             string bc1 = J15Rework.Product(user, out _, out int rp1);
             string bc2 = J15Rework.Product(user, out _, out int rp2);

@@ -165,12 +165,12 @@ namespace PMModuleService.Tests
             J18Rows.Piece(u, gone);
 
             var r = PMModuleLogic.CheckSuspendBarcode(u, foreign);
-            Assert.Equal(ServiceResultStatus.OperateError, r.Status);
+            Assert.Equal(ServiceResultStatus.Other, r.Status);
             Assert.Equal("无效条码", r.Message);
             foreach (string b in new[] { scrapped, gone })
             {
                 r = PMModuleLogic.CheckSuspendBarcode(u, b);
-                Assert.Equal(ServiceResultStatus.OperateError, r.Status);
+                Assert.Equal(ServiceResultStatus.Other, r.Status);
                 Assert.Equal("此条码不是在产产品", r.Message);
             }
         }

@@ -36,8 +36,8 @@ namespace PMModuleService.Tests
 
             Assert.Equal(new[] { b2 }, J18Rows.Col(get(new Hashtable { ["remarks"] = "乙" + prefix }).Data.Tables[0], "barcode"));
             Assert.Equal(2, get(new Hashtable { ["barcode"] = prefix, ["datefrom"] = DateTime.Today.AddDays(-1), ["dateend"] = DateTime.Today.AddDays(1) }).Data.Tables[0].Rows.Count);
-            Assert.Equal(ServiceResultStatus.NoResult, get(new Hashtable { ["barcode"] = prefix, ["datefrom"] = DateTime.Today.AddDays(1) }).Status);
-            Assert.Equal(ServiceResultStatus.NoResult, get(new Hashtable { ["barcode"] = prefix, ["dateend"] = DateTime.Today.AddDays(-1) }).Status);
+            Assert.Equal(ServiceResultStatus.NoData, get(new Hashtable { ["barcode"] = prefix, ["datefrom"] = DateTime.Today.AddDays(1) }).Status);
+            Assert.Equal(ServiceResultStatus.NoData, get(new Hashtable { ["barcode"] = prefix, ["dateend"] = DateTime.Today.AddDays(-1) }).Status);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace PMModuleService.Tests
             J18Rows.Piece(TestDb.NewUser(), b);
 
             var c = PMModuleLogic.CheckQASpotCheck(u, b);
-            Assert.Equal(ServiceResultStatus.OperateError, c.Status);
+            Assert.Equal(ServiceResultStatus.Other, c.Status);
             Assert.Equal("此条码为无效条码", c.Message);
             var a = PMModuleLogic.AutoSaveQASpotCheck(u, b, "x");
             Assert.Equal(ServiceResultStatus.Information, a.Status);

@@ -69,7 +69,7 @@ namespace PMModuleService.Tests
                 {
                     Assert.Equal(expected, J18Rows.Col(method(u, J18Rows.Cre(h)).Data.Tables[0], "barcode"));
                 }
-                Assert.Equal(ServiceResultStatus.ErrorDataNotExist, method(u, J18Rows.Cre(new Hashtable { ["barcode"] = prefix + "9" })).Status);
+                Assert.Equal(ServiceResultStatus.NoData, method(u, J18Rows.Cre(new Hashtable { ["barcode"] = prefix + "9" })).Status);
             }
         }
     }

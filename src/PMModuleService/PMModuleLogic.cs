@@ -28,7 +28,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
             IDBConnection dbConn = null;
             try
             {
-                dbConn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+                dbConn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
 
                 ServiceResultEntity result = new ServiceResultEntity();
                 
@@ -43,7 +43,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     var dtBegin = dt2.AddDays(1 - maxDateRange);
                     if (se.GroutingDate < dtBegin || se.GroutingDate > dt2)
                     {
-                        result.Status = Constant.ServiceResultStatus.Failure;
+                        result.Status = Constant.ServiceResultStatus.Other;
                         result.OtherStatus = -1;
                         result.Message = string.Format("允许注浆绑码的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", dtBegin, dt2);
                         return result;
@@ -187,7 +187,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
             IDBConnection dbConn = null;
             try
             {
-                dbConn = ClsDbFactory.CreateDBConnection(DataBaseType.ORACLE, DataManager.ConnectionString);
+                dbConn = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
 
                 #region 获取注浆主表信息
                 string sql = @"SELECT GD.GroutingDailyID,
@@ -217,7 +217,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    result.Status = Constant.ServiceResultStatus.Failure;
+                    result.Status = Constant.ServiceResultStatus.Other;
                     result.OtherStatus = 1;
                     result.Message = "没有可编辑的注浆信息";
                     return result;
@@ -274,7 +274,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 if (dtGroutingDaily == null || dtGroutingDaily.Rows.Count == 0)
                 {
-                    result.Status = Constant.ServiceResultStatus.Failure;
+                    result.Status = Constant.ServiceResultStatus.Other;
                     result.OtherStatus = 2;
                     result.Message = "没有可编辑的注浆明细信息";
                     return result;
@@ -296,7 +296,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 if (dtScrapReason == null || dtScrapReason.Rows.Count == 0)
                 {
-                    result.Status = Constant.ServiceResultStatus.Failure;
+                    result.Status = Constant.ServiceResultStatus.Other;
                     result.OtherStatus = 3;
                     result.Message = "没有获取到成型报损原因";
                     return result;
@@ -358,7 +358,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     result.Status = Constant.ServiceResultStatus.InvalidParam;
                     return result;
                 }
-                dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.ORACLE, DataManager.ConnectionString);
+                dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
                 int iResult = 0;
 
@@ -424,7 +424,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                         }
                         sbBarCode.Append(dr["BarCode"].ToString());
                     }
-                    result.Status = Constant.ServiceResultStatus.Failure;
+                    result.Status = Constant.ServiceResultStatus.Other;
                     result.OtherStatus = 1;
                     result.Message = "以下条码已被使用" + Environment.NewLine + sbBarCode.ToString();
                     return result;

@@ -8,16 +8,6 @@ namespace Brisalin.LANLEVO.PRD.Basics.DataAccess
         /// <summary>
         /// Oracle
         /// </summary>
-        Oracle = 0,
-
-        /// <summary>
-        /// Oracle（旧写法）
-        /// </summary>
-        ORACLE = 0,
-
-        /// <summary>
-        /// Oracle（旧写法）
-        /// </summary>
-        OracleCoreOne = 0
+        Oracle = 0
     }
 }

@@ -36,7 +36,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
             string sql = null;
             OracleParameter[] oraParams = null;
 
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {
@@ -316,7 +316,7 @@ VALUES
             ServiceResultEntity sre = new ServiceResultEntity();
             int CheckedID = Convert.ToInt32(cre.Properties["CheckedID"]);
             int rowcnt = 0;
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {
@@ -364,7 +364,7 @@ VALUES
             string sql = null;
             OracleParameter[] oraParams = null;
 
-            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.ORACLE, DataManager.ConnectionString);
+            IDBTransaction dbTran = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
 
             try
             {

@@ -38,7 +38,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 || dsClient.Tables[1].Rows.Count < 1
                 )
                 {
-                    result.Status = Constant.ServiceResultStatus.PassValueIsNullOrEmpty;
+                    result.Status = Constant.ServiceResultStatus.InvalidParam;
                     return result;
                 }
 
@@ -61,7 +61,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 });
                 if (groutingDailyID == null)
                 {
-                    result.Status = Constant.ServiceResultStatus.OpTimestampInvalid;
+                    result.Status = Constant.ServiceResultStatus.Modified;
                     return result;
                 }
 
@@ -89,7 +89,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     var dtD1Judge = dbTransaction.GetSqlResultToDt(sSql, oracleParametersJudge);
                     if (dtD1Judge.Rows.Count == 0)
                     {
-                        result.Status = Constant.ServiceResultStatus.Success;
+                        result.Status = Constant.ServiceResultStatus.Succeed;
                         result.Result = -99;
                         return result;
                     }
@@ -132,7 +132,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                         ret = dbTransaction.ExecuteNonQuery(sSql, oracleParameters);
                         if (ret <= 0)
                         {
-                            result.Status = Constant.ServiceResultStatus.PassValueIsNullOrEmpty;
+                            result.Status = Constant.ServiceResultStatus.InvalidParam;
                             return result;
                         }
                     }
@@ -264,7 +264,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 result.Data.Tables.Add(dt);
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    result.Status = Constant.ServiceResultStatus.SelectListIsNullOrEmpty;
+                    result.Status = Constant.ServiceResultStatus.NoData;
                     return result;
                 }
 

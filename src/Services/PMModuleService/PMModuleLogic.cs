@@ -37,7 +37,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 rDBConnection = ClsDbFactory.CreateDBConnection(DataManager.ConnectionString);
                 // 磨具种类
                 DataTable rDtGMouldType = CMNModuleLogic.GetTP_MST_GMouldType(
-                    rDBConnection, user, ValueFlag.有效);
+                    rDBConnection, user, ValueFlag.Valid);
 
                 ServiceResultEntity rEntity = new ServiceResultEntity();
                 rEntity.Data = new DataSet();
@@ -98,7 +98,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 if (Dt == null || Dt.Rows.Count == 0)
                 {
-                    rEntity.Status = ServiceResultStatus.数据未找到;
+                    rEntity.Status = ServiceResultStatus.NoData;
                     return rEntity;
                 }
 
@@ -275,7 +275,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 if (Dt == null || Dt.Rows.Count == 0)
                 {
-                    rEntity.Status = ServiceResultStatus.数据未找到;
+                    rEntity.Status = ServiceResultStatus.NoData;
                     return rEntity;
                 }
 
@@ -348,7 +348,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                    "  LEFT JOIN TP_MST_Logo ML" +
                    "    ON ML.LogoID = GDD.LogoID" +
                    " WHERE GD.AccountID = :AccountID" +
-                   "   AND GD.ValueFlag = '" + ((int)ValueFlag.有效).ToString() + "'" +
+                   "   AND GD.ValueFlag = '" + ((int)ValueFlag.Valid).ToString() + "'" +
                    "   AND EXISTS (SELECT UP.PurviewID" +
                    "          FROM TP_MST_UserPurview UP" +
                    "         WHERE UP.PurviewType = '" + ((int)UserPurviewType.产线权限) + "'" +
@@ -384,14 +384,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 // 数据字典
                 DataTable rDtDictionary = CMNModuleLogic.GetTP_MST_DataDictionary(
-                    rDBConnection, user, DictionaryType.未注浆原因, ValueFlag.有效);
+                    rDBConnection, user, DictionaryType.未注浆原因, ValueFlag.Valid);
                 // 系统账套日期
                 object rObjAccountDate = CMNModuleLogic.GetAccountDate(
                     rDBConnection, user);
 
                 if (rObjAccountDate == null || rObjAccountDate == DBNull.Value)
                 {
-                    rEntity.Status = ServiceResultStatus.系统账套日期未设定;
+                    rEntity.Status = ServiceResultStatus.FailedCauseInOutAccount;
                     return rEntity;
                 }
 
@@ -415,7 +415,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                            "      , GD.OPTimeStamp" +
                            "  FROM TP_PM_GroutingDaily GD" +
                            " WHERE GD.AccountID = :AccountID" +
-                           "   AND GD.ValueFlag = '" + ((int)ValueFlag.有效).ToString() + "'" +
+                           "   AND GD.ValueFlag = '" + ((int)ValueFlag.Valid).ToString() + "'" +
                            "   AND EXISTS (SELECT UP.PurviewID" +
                            "                 FROM TP_MST_UserPurview UP" +
                            "                WHERE UP.PurviewType = '" + ((int)UserPurviewType.产线权限) + "'" +
@@ -431,7 +431,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                     if (rDtGrouting == null || rDtGrouting.Rows.Count == 0)
                     {
-                        rEntity.Status = ServiceResultStatus.视图上无数据;
+                        rEntity.Status = ServiceResultStatus.NoData;
                         rEntity.OtherStatus = 1;
                         rEntity.Message = "没有可编辑的注浆信息";
                         return rEntity;
@@ -467,7 +467,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                            " INNER JOIN TP_SYS_GMouldStatus GMS" +
                            "    ON GMS.GMouldStatusID = GDD.GMouldStatus" +
                            " WHERE GDD.AccountID = :AccountID" +
-                           "   AND GDD.ValueFlag = '" + ((int)ValueFlag.有效).ToString() + "'" +
+                           "   AND GDD.ValueFlag = '" + ((int)ValueFlag.Valid).ToString() + "'" +
                            "   AND GDD.GroutingDailyID = :GroutingDailyID" +
                            " ORDER BY GDD.GroutingMouldCode");
                     rParams.Clear();
@@ -479,7 +479,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                     if (rDtGrdtDetail == null || rDtGrdtDetail.Rows.Count == 0)
                     {
-                        rEntity.Status = ServiceResultStatus.视图上无数据;
+                        rEntity.Status = ServiceResultStatus.NoData;
                         rEntity.OtherStatus = 2;
                         rEntity.Message = "没有可编辑的注浆明细信息";
                         return rEntity;

@@ -224,7 +224,7 @@ VALUES
                 result = new ServiceResultEntity();
                 if (null == ds || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {
-                    result.Status = ServiceResultStatus.ErrorDataNotExist;
+                    result.Status = ServiceResultStatus.NoData;
                 }
                 result.Data = ds;
                 return result;
@@ -318,7 +318,7 @@ VALUES
                 result = new ServiceResultEntity();
                 if (null == ds || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {
-                    result.Status = ServiceResultStatus.ErrorDataNotExist;
+                    result.Status = ServiceResultStatus.NoData;
                 }
                 result.Data = ds;
                 return result;
@@ -390,7 +390,7 @@ VALUES
 
                 if (null == ds || ds.Tables.Count == 0 || ds.Tables[0].Rows.Count == 0)
                 {
-                    result.Status = ServiceResultStatus.ErrorDataNotExist;
+                    result.Status = ServiceResultStatus.NoData;
                     return result;
                 }
 

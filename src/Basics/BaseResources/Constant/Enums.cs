@@ -6,8 +6,6 @@ namespace Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant
     public enum ValueFlag
     {
         /// <summary>有效</summary>
-        有效 = 1,
-        /// <summary>有效</summary>
         Valid = 1
     }
 

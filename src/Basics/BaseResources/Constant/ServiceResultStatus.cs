@@ -1,62 +1,30 @@
 namespace Brisalin.LANLEVO.PRD.Basics.BaseResources.Constant
 {
     /// <summary>
-    /// 服务处理结果状态（同义的名称取相同的值）
+    /// 服务处理结果状态
     /// </summary>
     public enum ServiceResultStatus
     {
         /// <summary>成功</summary>
         Succeed = 0,
-        /// <summary>成功</summary>
-        Success = 0,
-        /// <summary>成功</summary>
-        Successed = 0,
 
         /// <summary>没有数据</summary>
         NoData = 1,
-        /// <summary>没有数据</summary>
-        NoResult = 1,
-        /// <summary>没有数据</summary>
-        ErrorDataNotExist = 1,
-        /// <summary>没有数据</summary>
-        SelectListIsNullOrEmpty = 1,
-        /// <summary>没有数据</summary>
-        数据未找到 = 1,
-        /// <summary>没有数据</summary>
-        视图上无数据 = 1,
 
         /// <summary>参数错误</summary>
         InvalidParam = 2,
-        /// <summary>参数错误</summary>
-        ParamError = 2,
-        /// <summary>参数错误</summary>
-        PassValueIsNullOrEmpty = 2,
 
         /// <summary>数据库异常</summary>
         DBDataException = 3,
-        /// <summary>数据库异常</summary>
-        DataBaseError = 3,
-        /// <summary>数据库异常</summary>
-        OracleCodeDBException = 3,
 
         /// <summary>数据已被修改</summary>
         Modified = 4,
-        /// <summary>数据已被修改</summary>
-        OpTimestampInvalid = 4,
 
         /// <summary>其他错误</summary>
         Other = 5,
-        /// <summary>其他错误</summary>
-        Failure = 5,
-        /// <summary>其他错误</summary>
-        ExecuteError1 = 5,
-        /// <summary>其他错误</summary>
-        OperateError = 5,
 
         /// <summary>账务日期未设定</summary>
         FailedCauseInOutAccount = 6,
-        /// <summary>账务日期未设定</summary>
-        系统账套日期未设定 = 6,
 
         /// <summary>数据校验不通过</summary>
         CheckException = 7,

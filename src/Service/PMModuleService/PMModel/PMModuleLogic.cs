@@ -30,14 +30,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
             IDBConnection oracleCon = null;
             try
             {
-                oracleCon = ClsDbFactory.CreateDBConnection(DataBaseType.OracleCoreOne, DataManager.ConnectionString);
+                oracleCon = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
                 ServiceResultEntity serviceResult = new ServiceResultEntity();
 
                 // 获取当前组织会计日期
                 object codeObj = CMNModuleLogic.GetAccountDate(oracleCon, user);
                 if (codeObj == null || codeObj == DBNull.Value)
                 {
-                    serviceResult.Status = ServiceResultStatus.OracleCodeDBException;
+                    serviceResult.Status = ServiceResultStatus.DBDataException;
                     return serviceResult;
                 }
                 DateTime accountDate = Convert.ToDateTime(codeObj);
@@ -55,7 +55,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     if ((groutingDate.HasValue && groutingDate.Value < minDate) ||
                         (groutingDate.HasValue && groutingDate.Value > maxDate))
                     {
-                        serviceResult.Status = ServiceResultStatus.Successed;
+                        serviceResult.Status = ServiceResultStatus.Succeed;
                         serviceResult.OtherStatus = 1;
                         serviceResult.Message = string.Format("允许注浆登记的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", minDate, maxDate);
                         return serviceResult;
@@ -126,7 +126,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 DataTable groutingLineDt = oracleCon.GetSqlResultToDt(sbSql.ToString(), lpSql.ToArray());
                 if (groutingLineDt == null || groutingLineDt.Rows.Count == 0)
                 {
-                    serviceResult.Status = ServiceResultStatus.Successed;
+                    serviceResult.Status = ServiceResultStatus.Succeed;
                     serviceResult.OtherStatus = 2;
                     serviceResult.Message = string.Format("注浆日期({0})没有可注浆的成型线", groutingDate.Value.ToString("yyyy-MM-dd"));
                     return serviceResult;
@@ -188,7 +188,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 DataTable groutingLineDetailDt = oracleCon.GetSqlResultToDt(detailSql, lpSql.ToArray());
                 if (groutingLineDetailDt == null || groutingLineDetailDt.Rows.Count == 0)
                 {
-                    serviceResult.Status = ServiceResultStatus.Successed;
+                    serviceResult.Status = ServiceResultStatus.Succeed;
                     serviceResult.OtherStatus = 3;
                     serviceResult.Message = string.Format("注浆日期({0})没有可注浆的模具", groutingDate.Value.ToString("yyyy-MM-dd"));
                     return serviceResult;
@@ -223,7 +223,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
             IDBConnection oracleCon = null;
             try
             {
-                oracleCon = ClsDbFactory.CreateDBConnection(DataBaseType.OracleCoreOne, DataManager.ConnectionString);
+                oracleCon = ClsDbFactory.CreateDBConnection(DataBaseType.Oracle, DataManager.ConnectionString);
                 ServiceResultEntity serviceResult = new ServiceResultEntity();
 
                 // 1.注浆日期范围
@@ -237,7 +237,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     DateTime maxDate = DateTime.Now.Date;
                     if (se.GroutingDate < minDate || se.GroutingDate > maxDate)
                     {
-                        serviceResult.Status = ServiceResultStatus.Successed;
+                        serviceResult.Status = ServiceResultStatus.Succeed;
                         serviceResult.OtherStatus = -1;
                         serviceResult.Message = string.Format("允许注浆登记的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", minDate, maxDate);
                         return serviceResult;

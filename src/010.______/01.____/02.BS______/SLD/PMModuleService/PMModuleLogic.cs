@@ -186,7 +186,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 ServiceResultEntity validResult = new ServiceResultEntity();
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    validResult.Status = ServiceResultStatus.DataBaseError;
+                    validResult.Status = ServiceResultStatus.DBDataException;
                     return validResult;
                 }
 
@@ -280,7 +280,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 if (string.IsNullOrWhiteSpace(barcode) || string.IsNullOrWhiteSpace(newBarcode) || barcode == newBarcode)
                 {
-                    result.Status = ServiceResultStatus.ParamError;
+                    result.Status = ServiceResultStatus.InvalidParam;
                     return result;
                 }
 
@@ -507,7 +507,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 ServiceResultEntity validResult = new ServiceResultEntity();
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    validResult.Status = ServiceResultStatus.DataBaseError;
+                    validResult.Status = ServiceResultStatus.DBDataException;
                     return validResult;
                 }
 
@@ -561,7 +561,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 ServiceResultEntity validResult = new ServiceResultEntity();
                 if (dt == null || dt.Rows.Count == 0)
                 {
-                    validResult.Status = ServiceResultStatus.DataBaseError;
+                    validResult.Status = ServiceResultStatus.DBDataException;
                     return validResult;
                 }
 

@@ -41,7 +41,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 if (gsSource.Rows.Count == 0)
                 {
                     result.Result = -99;
-                    result.Status = ServiceResultStatus.ExecuteError1;
+                    result.Status = ServiceResultStatus.Other;
                     result.Message = "此产品没有损坯或已被撤销，不能撤销";
 
                     return result;
@@ -87,7 +87,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     dbtrans.Disconnect();//关闭连接
                 }
 
-                result.Status = ServiceResultStatus.ExecuteError1;
+                result.Status = ServiceResultStatus.Other;
                 result.Message = "撤销成型报损失败";
 
                 throw ex;
@@ -267,7 +267,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 ServiceResultEntity result = new ServiceResultEntity();
                 if (dataset == null || dataset.Tables.Count == 0 || dataset.Tables[0].Rows.Count == 0)
                 {
-                    result.Status = ServiceResultStatus.OperateError;
+                    result.Status = ServiceResultStatus.Other;
                     result.Message = "无效条码";
                     return result;
                 }
@@ -277,7 +277,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     if (Convert.ToString(row["scrapflag"]) == "1" ||
                         Convert.ToString(row["deliverflag"]) == "1" && Convert.ToString(row["procedureid"]) == "")
                     {
-                        result.Status = ServiceResultStatus.OperateError;
+                        result.Status = ServiceResultStatus.Other;
                         result.Message = "此条码不是在产产品";
                         return result;
                     }
@@ -620,7 +620,7 @@ VALUES
                 ServiceResultEntity result = new ServiceResultEntity();
                 if (dataset == null || dataset.Tables.Count == 0 || dataset.Tables[0].Rows.Count == 0)
                 {
-                    result.Status = ServiceResultStatus.NoResult;
+                    result.Status = ServiceResultStatus.NoData;
                 }
                 result.Data = dataset;
                 return result;
@@ -687,7 +687,7 @@ VALUES
                 ServiceResultEntity result = new ServiceResultEntity();
                 if (dataset == null || dataset.Tables.Count == 0 || dataset.Tables[0].Rows.Count == 0)
                 {
-                    result.Status = ServiceResultStatus.OperateError;
+                    result.Status = ServiceResultStatus.Other;
                     result.Message = "此条码为无效条码";
                     return result;
                 }
