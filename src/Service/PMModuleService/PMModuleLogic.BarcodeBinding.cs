@@ -39,13 +39,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     && int.TryParse(maxDateRangeStr, out maxDateRange)
                     && maxDateRange > 0)
                 {
-                    var dt2 = DateTime.Now.Date;
-                    var dtBegin = dt2.AddDays(1 - maxDateRange);
-                    if (se.GroutingDate < dtBegin || se.GroutingDate > dt2)
+                    var dtEnd = DateTime.Now.Date;
+                    var dtBegin = dtEnd.AddDays(1 - maxDateRange);
+                    if (se.GroutingDate < dtBegin || se.GroutingDate > dtEnd)
                     {
                         result.Status = Constant.ServiceResultStatus.Other;
                         result.OtherStatus = -1;
-                        result.Message = string.Format("允许注浆绑码的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", dtBegin, dt2);
+                        result.Message = string.Format("允许注浆绑码的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", dtBegin, dtEnd);
                         return result;
                     }
                 }
@@ -270,18 +270,18 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 paramList.Add(new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input));
                 paramList.Add(new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingDailyID, ParameterDirection.Input));
                 //获取注浆明细记录
-                DataTable dtGroutingDaily = dbConn.GetSqlResultToDt(sql, paramList.ToArray());
+                DataTable dtGroutingDailyDetail = dbConn.GetSqlResultToDt(sql, paramList.ToArray());
 
-                if (dtGroutingDaily == null || dtGroutingDaily.Rows.Count == 0)
+                if (dtGroutingDailyDetail == null || dtGroutingDailyDetail.Rows.Count == 0)
                 {
                     result.Status = Constant.ServiceResultStatus.Other;
                     result.OtherStatus = 2;
                     result.Message = "没有可编辑的注浆明细信息";
                     return result;
                 }
-                dtGroutingDaily.TableName = "TP_PM_GroutingDailyDetail";
+                dtGroutingDailyDetail.TableName = "TP_PM_GroutingDailyDetail";
                 //返回数据集
-                result.Data.Tables.Add(dtGroutingDaily);
+                result.Data.Tables.Add(dtGroutingDailyDetail);
                 #endregion
 
                 #region 获取成型报损原因
@@ -310,13 +310,13 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     && int.TryParse(maxDateRangeStr, out maxDateRange)
                     && maxDateRange > 0)
                 {
-                    var dt2 = DateTime.Now.Date;
-                    var dtBegin = dt2.AddDays(1 - maxDateRange);
-                    var grutingDate = (DateTime)dt.Rows[0]["GroutingDate"];
-                    if (grutingDate < dtBegin || grutingDate > dt2)
+                    var dtEnd = DateTime.Now.Date;
+                    var dtBegin = dtEnd.AddDays(1 - maxDateRange);
+                    var groutingDate = (DateTime)dt.Rows[0]["GroutingDate"];
+                    if (groutingDate < dtBegin || groutingDate > dtEnd)
                     {
                         result.Result = 0;
-                        result.Message = string.Format("允许注浆绑码的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", dtBegin, dt2);
+                        result.Message = string.Format("允许注浆绑码的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", dtBegin, dtEnd);
                     }
                 }
 
@@ -362,7 +362,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 int iResult = 0;
 
-                DataRow grutingRow = groutingInfo.Tables[0].Rows[0];
+                DataRow groutingRow = groutingInfo.Tables[0].Rows[0];
 
                 #region 效验数据版本
                 string sql = @"SELECT GroutingDailyID
@@ -378,8 +378,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
    AND ValueFlag = '" + 1 + "'";
                 OracleParameter[] paramList = new OracleParameter[]
                             {
-                                new OracleParameter(":GroutingDailyID", OracleDbType.Int32, grutingRow["GroutingDailyID"], ParameterDirection.Input),
-                                new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, grutingRow["OPTimeStamp"], ParameterDirection.Input),
+                                new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingRow["GroutingDailyID"], ParameterDirection.Input),
+                                new OracleParameter(":OPTimeStamp", OracleDbType.TimeStamp, groutingRow["OPTimeStamp"], ParameterDirection.Input),
                                 new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input),
                                 new OracleParameter(":UPUserId", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                             };
@@ -412,11 +412,11 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                                 new OracleParameter(":BarCodes", OracleDbType.NVarchar2, sbBarCode.ToString(), ParameterDirection.Input),
                             };
 
-                DataTable dtObj = dbTran.GetSqlResultToDt(sql, paramList);
-                if (dtObj != null && dtObj.Rows.Count > 0)
+                DataTable dtUsedBarCode = dbTran.GetSqlResultToDt(sql, paramList);
+                if (dtUsedBarCode != null && dtUsedBarCode.Rows.Count > 0)
                 {
                     sbBarCode.Clear();
-                    foreach (DataRow dr in dtObj.Rows)
+                    foreach (DataRow dr in dtUsedBarCode.Rows)
                     {
                         if (sbBarCode.Length > 0)
                         {
@@ -437,7 +437,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 paramList = new OracleParameter[]
                             {
-                                new OracleParameter(":GroutingDailyID", OracleDbType.Int32, grutingRow["GroutingDailyID"], ParameterDirection.Input),
+                                new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingRow["GroutingDailyID"], ParameterDirection.Input),
                                 new OracleParameter(":UpdateUserID", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                             };
                 iResult = dbTran.ExecuteNonQuery(sql, paramList);
@@ -501,7 +501,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                                 {
                                     new OracleParameter(":LogoID", OracleDbType.Int32, dr["LogoID"], ParameterDirection.Input),
                                     new OracleParameter(":ScrapFlag", OracleDbType.Char, dr["ScrapFlag"], ParameterDirection.Input),
-                                    new OracleParameter(":GroutingDailyID", OracleDbType.Int32, grutingRow["GroutingDailyID"], ParameterDirection.Input),
+                                    new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingRow["GroutingDailyID"], ParameterDirection.Input),
                                     new OracleParameter(":GroutingDailyDetailID", OracleDbType.Int32, dr["GroutingDailyDetailID"], ParameterDirection.Input),
                                     new OracleParameter(":Remarks", OracleDbType.NVarchar2, dr["Remarks"], ParameterDirection.Input),
                                     new OracleParameter(":UpdateUserID", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
@@ -513,14 +513,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                                 result.Status = Constant.ServiceResultStatus.InvalidParam;
                                 return result;
                             }
-                            string sql_UpdateBarCodeId = @"update TP_PM_UsedBarCode set BarCodeStatus=:BarCodeStatus where barcode=:barcode and AccountID=:AccountID";
+                            string sql_UpdateBarCodeStatus = @"update TP_PM_UsedBarCode set BarCodeStatus=:BarCodeStatus where barcode=:barcode and AccountID=:AccountID";
                             paramList = new OracleParameter[]
                                 {
                                     new OracleParameter(":BarCodeStatus", OracleDbType.Char, dr["ScrapFlag"].ToString()=="0"?"1":"2", ParameterDirection.Input),
                                     new OracleParameter(":barcode", OracleDbType.NVarchar2, dr["BarCode"], ParameterDirection.Input),
                                     new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input),
                                 };
-                            iResult = dbTran.ExecuteNonQuery(sql_UpdateBarCodeId, paramList);
+                            iResult = dbTran.ExecuteNonQuery(sql_UpdateBarCodeStatus, paramList);
                             if (iResult <= 0)
                             {
                                 result.Status = Constant.ServiceResultStatus.InvalidParam;
@@ -540,7 +540,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                                     new OracleParameter(":Remarks", OracleDbType.NVarchar2, dr["Remarks"], ParameterDirection.Input),
                                     new OracleParameter(":UpdateUserID", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                                     new OracleParameter(":ScrapFlag", OracleDbType.Char, dr["ScrapFlag"], ParameterDirection.Input),
-                                    new OracleParameter(":GroutingDailyID", OracleDbType.Int32, grutingRow["GroutingDailyID"], ParameterDirection.Input),
+                                    new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingRow["GroutingDailyID"], ParameterDirection.Input),
                                 };
                                 iResult = dbTran.ExecuteNonQuery(sql_ScrapNew, paramList);
 
@@ -551,14 +551,14 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                                 }
                                 if (!string.IsNullOrEmpty(dr["BarCode"].ToString()))
                                 {
-                                    string sql_UpdateBarCodeId = @"update TP_PM_UsedBarCode set BarCodeStatus=:BarCodeStatus where barcode=:barcode and AccountID=:AccountID";
+                                    string sql_UpdateBarCodeStatus = @"update TP_PM_UsedBarCode set BarCodeStatus=:BarCodeStatus where barcode=:barcode and AccountID=:AccountID";
                                     paramList = new OracleParameter[]
                                 {
                                     new OracleParameter(":BarCodeStatus", OracleDbType.Char, dr["ScrapFlag"].ToString()=="0"?"1":"2", ParameterDirection.Input),
                                     new OracleParameter(":barcode", OracleDbType.NVarchar2, dr["BarCode"], ParameterDirection.Input),
                                     new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input),
                                 };
-                                    iResult = dbTran.ExecuteNonQuery(sql_UpdateBarCodeId, paramList);
+                                    iResult = dbTran.ExecuteNonQuery(sql_UpdateBarCodeStatus, paramList);
                                     if (iResult <= 0)
                                     {
                                         result.Status = Constant.ServiceResultStatus.InvalidParam;
@@ -593,7 +593,7 @@ VALUES
                                         new OracleParameter(":LogoID", OracleDbType.Int32, dr["LogoID"], ParameterDirection.Input),
                                         new OracleParameter(":GroutingDailyDetailID", OracleDbType.Int32, dr["GroutingDailyDetailID"], ParameterDirection.Input),
                                         new OracleParameter(":BarCode", OracleDbType.NVarchar2, dr["BarCode"], ParameterDirection.Input),
-                                        new OracleParameter(":GroutingDailyID", OracleDbType.Int32, grutingRow["GroutingDailyID"], ParameterDirection.Input),
+                                        new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingRow["GroutingDailyID"], ParameterDirection.Input),
                                         new OracleParameter(":Remarks", OracleDbType.NVarchar2, dr["Remarks"], ParameterDirection.Input),
                                         new OracleParameter(":UpdateUserID", OracleDbType.Int32, user.UserID, ParameterDirection.Input),
                                     };

@@ -393,7 +393,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
             new OracleParameter(":accountID", OracleDbType.Decimal, user.AccountID, System.Data.ParameterDirection.Input)
           };
         IDataParameter[] param = sqlparam;
-        DataTable ds_SysSetting = dbconn.GetSqlResultToDt(strSql, param);
+        DataTable dt_SysSetting = dbconn.GetSqlResultToDt(strSql, param);
 
         strSql = @"SELECT g.PLATELIMITNUM
   FROM tp_mst_goods g
@@ -407,7 +407,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
         ServiceResultEntity sre = new ServiceResultEntity();
         sre.Data = new DataSet();
-        sre.Data.Tables.Add(ds_SysSetting);
+        sre.Data.Tables.Add(dt_SysSetting);
         sre.Result = cre.Properties["PLATELIMITNUM"];
         return sre;
       }

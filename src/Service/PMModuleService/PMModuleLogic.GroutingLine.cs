@@ -34,23 +34,23 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 ServiceResultEntity serviceResult = new ServiceResultEntity();
 
                 // 获取当前组织会计日期
-                object codeObj = CMNModuleLogic.GetAccountDate(oracleCon, user);
-                if (codeObj == null || codeObj == DBNull.Value)
+                object accountDateObj = CMNModuleLogic.GetAccountDate(oracleCon, user);
+                if (accountDateObj == null || accountDateObj == DBNull.Value)
                 {
                     serviceResult.Status = ServiceResultStatus.DBDataException;
                     return serviceResult;
                 }
-                DateTime accountDate = Convert.ToDateTime(codeObj);
+                DateTime accountDate = Convert.ToDateTime(accountDateObj);
                 if (!groutingDate.HasValue)  groutingDate = accountDate;
                 serviceResult.Result = groutingDate;
                 // 注浆日期范围
                 string tempStr = oracleCon.GetSqlResultToStr("select ss.SETTINGVALUE from tp_mst_systemsetting ss where ss.SETTINGCODE = '" + SystemSettingKeys.S_PM_021
                                                              + "' and ss.AccountID = :AccountID",
                                                              new OracleParameter[] { new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input) });
-                int grouringDay = 0;
-                if (!string.IsNullOrWhiteSpace(tempStr) && int.TryParse(tempStr, out grouringDay) && grouringDay > 0)
+                int groutingDay = 0;
+                if (!string.IsNullOrWhiteSpace(tempStr) && int.TryParse(tempStr, out groutingDay) && groutingDay > 0)
                 {
-                    DateTime minDate = DateTime.Now.Date.AddDays(1 - grouringDay);
+                    DateTime minDate = DateTime.Now.Date.AddDays(1 - groutingDay);
                     DateTime maxDate = DateTime.Now.Date;
                     if ((groutingDate.HasValue && groutingDate.Value < minDate) ||
                         (groutingDate.HasValue && groutingDate.Value > maxDate))
@@ -230,10 +230,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 string tempStr = oracleCon.GetSqlResultToStr("select ss.SETTINGVALUE from tp_mst_systemsetting ss where ss.SETTINGCODE = '" + SystemSettingKeys.S_PM_021
                                                              + "' and ss.AccountID = :AccountID",
                                                              new OracleParameter[] { new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input) });
-                int grouringDay = 0;
-                if (!string.IsNullOrWhiteSpace(tempStr) && int.TryParse(tempStr, out grouringDay) && grouringDay > 0)
+                int groutingDay = 0;
+                if (!string.IsNullOrWhiteSpace(tempStr) && int.TryParse(tempStr, out groutingDay) && groutingDay > 0)
                 {
-                    DateTime minDate = DateTime.Now.Date.AddDays(1 - grouringDay);
+                    DateTime minDate = DateTime.Now.Date.AddDays(1 - groutingDay);
                     DateTime maxDate = DateTime.Now.Date;
                     if (se.GroutingDate < minDate || se.GroutingDate > maxDate)
                     {

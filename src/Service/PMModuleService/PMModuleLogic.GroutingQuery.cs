@@ -474,10 +474,10 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     rParams.Add(new OracleParameter(":AccountID", OracleDbType.Int32, user.AccountID, ParameterDirection.Input));
                     rParams.Add(new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingDailyID, ParameterDirection.Input));
 
-                    DataTable rDtGrdtDetail = rDBConnection.GetSqlResultToDt(
+                    DataTable rDtGroutingDetail = rDBConnection.GetSqlResultToDt(
                         rSQL.ToString(), rParams.ToArray());
 
-                    if (rDtGrdtDetail == null || rDtGrdtDetail.Rows.Count == 0)
+                    if (rDtGroutingDetail == null || rDtGroutingDetail.Rows.Count == 0)
                     {
                         rEntity.Status = ServiceResultStatus.NoData;
                         rEntity.OtherStatus = 2;
@@ -485,9 +485,9 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                         return rEntity;
                     }
 
-                    rDtGrdtDetail.TableName = "TP_PM_GroutingDailyDetail";
+                    rDtGroutingDetail.TableName = "TP_PM_GroutingDailyDetail";
 
-                    rEntity.Data.Tables.Add(rDtGrdtDetail);
+                    rEntity.Data.Tables.Add(rDtGroutingDetail);
                     rEntity.Result = 1;
 
                     // 允许注浆编辑的天数取得
@@ -502,8 +502,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     {
                         DateTime today = DateTime.Now.Date;
                         DateTime leftDay = today.AddDays(1 - s_Pm_default_day);
-                        DateTime grothingDate = (DateTime)rDtGrouting.Rows[0]["GroutingDate"];
-                        if (grothingDate < leftDay || grothingDate > today)
+                        DateTime groutingDate = (DateTime)rDtGrouting.Rows[0]["GroutingDate"];
+                        if (groutingDate < leftDay || groutingDate > today)
                         {
                             rEntity.Result = 0;
                             rEntity.Message = string.Format("允许注浆编辑的日期范围【{0:yyyy-MM-dd}】-【{1:yyyy-MM-dd}】", leftDay, today);

@@ -86,23 +86,23 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                         new OracleParameter(":GroutingDailyDetailID", OracleDbType.Int32, row["GroutingDailyDetailID"], ParameterDirection.Input),
                     };
 
-                    var dtD1Judge = dbTransaction.GetSqlResultToDt(sSql, oracleParametersJudge);
-                    if (dtD1Judge.Rows.Count == 0)
+                    var dtJudge = dbTransaction.GetSqlResultToDt(sSql, oracleParametersJudge);
+                    if (dtJudge.Rows.Count == 0)
                     {
                         result.Status = Constant.ServiceResultStatus.Succeed;
                         result.Result = -99;
                         return result;
                     }
-                    if ("0".Equals(dtD1Judge.Rows[0]["GroutingFlag"]))
+                    if ("0".Equals(dtJudge.Rows[0]["GroutingFlag"]))
                     {
                         result.Result = -100;
-                        message +=  "模具：" +  dtD1Judge.Rows[0]["GroutingMouldCode"] + "未注浆";
+                        message +=  "模具：" +  dtJudge.Rows[0]["GroutingMouldCode"] + "未注浆";
 
                     }
-                    else if ("1".Equals(dtD1Judge.Rows[0]["DeliverFlag"]))
+                    else if ("1".Equals(dtJudge.Rows[0]["DeliverFlag"]))
                     {
                         result.Result = -101;
-                        message +=  "模具：" +  dtD1Judge.Rows[0]["GroutingMouldCode"] + "已经交坯";
+                        message +=  "模具：" +  dtJudge.Rows[0]["GroutingMouldCode"] + "已经交坯";
                     }
                     else
                     {

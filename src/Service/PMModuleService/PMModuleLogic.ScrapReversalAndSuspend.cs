@@ -26,7 +26,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 ";
 
             string sql = string.Empty;
-            int AffectNring = 0;
+            int affectedRows = 0;
 
             var dbtrans = ClsDbFactory.CreateDBTransaction(DataBaseType.Oracle, DataManager.ConnectionString);
             try
@@ -61,7 +61,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     ,new OracleParameter(":in_BackOutUserID",OracleDbType.Int32, userInfo.UserID, ParameterDirection.Input)
                     ,new OracleParameter(":in_BackOutUserCode",OracleDbType.NVarchar2, userInfo.UserCode, ParameterDirection.Input)
                 };
-                AffectNring += dbtrans.ExecuteNonQuery(sql, oparams);
+                affectedRows += dbtrans.ExecuteNonQuery(sql, oparams);
 
                 //修改每日注浆信息
                 sql = @"UPDATE TP_PM_GroutingDailyDetail
@@ -75,7 +75,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                     new OracleParameter(":in_BarCode",OracleDbType.NVarchar2,cre.Properties["BarCode"],ParameterDirection.Input)
                     ,new OracleParameter(":in_ScrapFlag",OracleDbType.Char, "0", ParameterDirection.Input)
                 };
-                AffectNring += dbtrans.ExecuteNonQuery(sql, oparams);
+                affectedRows += dbtrans.ExecuteNonQuery(sql, oparams);
 
                 dbtrans.Commit();
             }
@@ -97,7 +97,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 if (dbtrans.ConnState == ConnectionState.Open) dbtrans.Disconnect();
             }
 
-            result.Result = AffectNring;
+            result.Result = affectedRows;
             return result;
         }
 

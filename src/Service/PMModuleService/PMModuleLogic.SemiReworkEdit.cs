@@ -34,7 +34,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 }
                 //3.0 连接数据库
                 db.Connect();
-                string barocde = entityobj.BarCode;
+                string barcode = entityobj.BarCode;
                 /**3.1 验证条码：
                 a)判断条码对应记录是否存在InProductionID为空；
                 b)验证产品状态：
@@ -45,48 +45,48 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 4)验证实体内的semicheckid与对应InProduction记录中得SemiCheckID一致，不一致则提示条码已重新登记半检返修，不可编辑
                 **/
                 string strSql = "select p.*,u.usercode from TP_PM_InProduction p inner join tp_mst_user u on u.userid=p.userid where p.BarCode=:BarCode for update";
-                OracleParameter[] oracleParametersA = new OracleParameter[] { new OracleParameter(":BarCode", OracleDbType.NVarchar2, barocde, ParameterDirection.Input) };
-                DataTable resultDt = db.GetSqlResultToDt(strSql, oracleParametersA);
+                OracleParameter[] oracleParameters = new OracleParameter[] { new OracleParameter(":BarCode", OracleDbType.NVarchar2, barcode, ParameterDirection.Input) };
+                DataTable resultDt = db.GetSqlResultToDt(strSql, oracleParameters);
                 if (resultDt == null || resultDt.Rows .Count ==0)
                 {
                     result.Result = -1;
-                    result.Message = "条码[" + barocde + "]不在在产流程";
+                    result.Message = "条码[" + barcode + "]不在在产流程";
                     return result;
                 }
                 DataRow dr = resultDt.Rows[0];
                 if (dr["InScrapFlag"].ToString() == "1")
                 {
                     result.Result = -2;
-                    result.Message = "条码[" + barocde + "]已经报损待审批";
+                    result.Message = "条码[" + barcode + "]已经报损待审批";
                     return result;
                 }
                 if (!string.IsNullOrEmpty(dr["KilnCarID"].ToString()))
                 {
                     result.Result = -3;
-                    result.Message = "条码[" + barocde + "]已经在窑车[" + dr["KilnCarName"].ToString() + "]";
+                    result.Message = "条码[" + barcode + "]已经在窑车[" + dr["KilnCarName"].ToString() + "]";
                     return result;
                 }
                 if (dr["IsReworkFlag"].ToString() == "1")
                 {
                     result.Result = -4;
-                    result.Message = "条码[" + barocde + "]已半检返工";
+                    result.Message = "条码[" + barcode + "]已半检返工";
                     return result;
                 }
                 if (dr["IsReworkFlag"].ToString() != "2")
                 {
                     result.Result = -5;
-                    result.Message = "条码[" + barocde + "]未半检返修";
+                    result.Message = "条码[" + barcode + "]未半检返修";
                     return result;
                 }
                 if (Convert .ToInt32(dr["SemiCheckID"]) != entityobj .SemiReworkID)
                 {
                     result.Result = -6;
-                    result.Message = "条码[" + barocde + "]已重新登记半检返修";
+                    result.Message = "条码[" + barcode + "]已重新登记半检返修";
                     return result;
                 }
 
                 //4.0 验证登记人与记录中人员是否一致
-                string creusercode = db.GetSqlResultToStr(@"
+                string registrantCount = db.GetSqlResultToStr(@"
                     SELECT
 	                    count( SEMIREWORKID ) 
                     FROM
@@ -100,31 +100,31 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                             new OracleParameter(":UserCode", OracleDbType .NVarchar2 ,sUserInfo .UserCode ,ParameterDirection.Input)
                         });
                 //4.1 存在
-                if (creusercode == "1")
+                if (registrantCount == "1")
                 {
                     //a)删除原记录的缺陷责任信息
-                    oracleParametersA = new OracleParameter[] { 
+                    oracleParameters = new OracleParameter[] { 
                             new OracleParameter(":userid", OracleDbType .Int32 ,sUserInfo .UserID ,ParameterDirection.Input),
                             new OracleParameter(":SemiReworkID", OracleDbType .Int32 ,entityobj .SemiReworkID ,ParameterDirection.Input),
                         };
                     strSql = @"update TP_PM_SemiReworkRPS
    set valueflag = '0', UpdateTime = sysdate, UpdateUserID = :userid
  where SemiReworkID = :SemiReworkID";
-                    db.ExecuteNonQuery(strSql, oracleParametersA);
+                    db.ExecuteNonQuery(strSql, oracleParameters);
                     //b)删除原记录及其下属细节
                     strSql = @"update TP_PM_SemiReworkDefect
    set valueflag = '0', UpdateTime = sysdate, UpdateUserID = :userid
  where SemiReworkID = :SemiReworkID";
-                    db.ExecuteNonQuery(strSql, oracleParametersA);
+                    db.ExecuteNonQuery(strSql, oracleParameters);
                     strSql = @" update TP_PM_SemiRework
    set valueflag = '0', UpdateTime = sysdate, UpdateUserID = :userid
  where SemiReworkID = :SemiReworkID";
-                    db.ExecuteNonQuery(strSql, oracleParametersA);
+                    db.ExecuteNonQuery(strSql, oracleParameters);
                 }
                 else
                 {
                     result.Result = -7;
-                    result.Message = "条码[" + barocde + "]不是本人登记的半检返修，不可编辑";
+                    result.Message = "条码[" + barcode + "]不是本人登记的半检返修，不可编辑";
                     return result;
                 }
                 //5.0 创建半检返修记录
@@ -189,9 +189,9 @@ values
   ,:CREATEUSERID
   ,:UPDATEUSERID)
 ";
-                oracleParametersA = new OracleParameter[]{
+                oracleParameters = new OracleParameter[]{
                         new OracleParameter(":SEMIREWORKID", OracleDbType .Int32, semiReworkID ,ParameterDirection.Input),
-                        new OracleParameter(":BarCode", OracleDbType .NVarchar2, barocde ,ParameterDirection.Input),
+                        new OracleParameter(":BarCode", OracleDbType .NVarchar2, barcode ,ParameterDirection.Input),
                         new OracleParameter(":PRODUCTIONLINEID", OracleDbType .Int32,dr["PRODUCTIONLINEID"] ,ParameterDirection.Input),
                         new OracleParameter(":PROCEDUREID", OracleDbType .Int32,dr["PROCEDUREID"] ,ParameterDirection.Input),
                         new OracleParameter(":PROCEDURETIME", OracleDbType .Date,dr["PROCEDURETIME"] ,ParameterDirection.Input),
@@ -217,7 +217,7 @@ values
                         new OracleParameter(":CREATEUSERID", OracleDbType .Int32 ,sUserInfo.UserID,ParameterDirection.Input),
                         new OracleParameter(":UPDATEUSERID", OracleDbType .Int32 ,sUserInfo.UserID,ParameterDirection.Input)
                     };
-                db.ExecuteNonQuery(strSql, oracleParametersA);
+                db.ExecuteNonQuery(strSql, oracleParameters);
                 //5.0 创建半检返修细节、缺陷责任信息
                 strSql = @"insert into TP_PM_SemiReworkDefect
   (SEMIREWORKDEFECTID
@@ -284,9 +284,9 @@ values
                 foreach (SemiReworkDefectEntity defect in entityobj.SemiReworkDefects)
                 {
                     string strSqlSeq = "select SEQ_PM_SEMIREWORKDEFECT_ID.nextval from dual";
-                    object ipdefectid = db.GetSqlResultToObj(strSqlSeq, null);
-                    oracleParametersA = new OracleParameter[]{
-                                new OracleParameter(":SEMIREWORKDEFECTID", OracleDbType .Int32, ipdefectid ,ParameterDirection.Input),
+                    object semiReworkDefectID = db.GetSqlResultToObj(strSqlSeq, null);
+                    oracleParameters = new OracleParameter[]{
+                                new OracleParameter(":SEMIREWORKDEFECTID", OracleDbType .Int32, semiReworkDefectID ,ParameterDirection.Input),
                                 new OracleParameter(":SEMIREWORKID", OracleDbType .Int32, semiReworkID ,ParameterDirection.Input),
                                 new OracleParameter(":DEFECTID", OracleDbType .Int32,defect .DefectID ,ParameterDirection.Input),
                                 new OracleParameter(":DEFECTCODE", OracleDbType .NVarchar2,defect .DefectCode ,ParameterDirection.Input),
@@ -305,22 +305,22 @@ values
                                 new OracleParameter(":CREATEUSERID", OracleDbType .Int32 ,sUserInfo.UserID,ParameterDirection.Input),
                                 new OracleParameter(":UPDATEUSERID", OracleDbType .Int32 ,sUserInfo.UserID,ParameterDirection.Input)
                             };
-                    db.ExecuteNonQuery(strSql, oracleParametersA);
-                    foreach (SemiReworkRPSEntity defectResponable in defect.DefectResponsibles)
+                    db.ExecuteNonQuery(strSql, oracleParameters);
+                    foreach (SemiReworkRPSEntity defectResponsible in defect.DefectResponsibles)
                     {
-                        oracleParametersA = new OracleParameter[]{
-                                    new OracleParameter(":semireworkdefectid", OracleDbType .Int32, ipdefectid ,ParameterDirection.Input),
-                                    new OracleParameter(":staffid", OracleDbType .Int32,defectResponable .StaffID ,ParameterDirection.Input),
+                        oracleParameters = new OracleParameter[]{
+                                    new OracleParameter(":semireworkdefectid", OracleDbType .Int32, semiReworkDefectID ,ParameterDirection.Input),
+                                    new OracleParameter(":staffid", OracleDbType .Int32,defectResponsible .StaffID ,ParameterDirection.Input),
                                     new OracleParameter(":semireworkid", OracleDbType .Int32, semiReworkID ,ParameterDirection.Input),
-                                    new OracleParameter(":userid", OracleDbType .Int32,defectResponable .UserID ,ParameterDirection.Input),
-                                    new OracleParameter(":usercode", OracleDbType .NVarchar2,defectResponable.UserCode ,ParameterDirection.Input),
-                                    new OracleParameter(":ujobsid", OracleDbType .Int32,defectResponable .UJobsID ,ParameterDirection.Input),
-                                    new OracleParameter(":sjobsid", OracleDbType .Int32,defectResponable .SJobsID ,ParameterDirection.Input),
+                                    new OracleParameter(":userid", OracleDbType .Int32,defectResponsible .UserID ,ParameterDirection.Input),
+                                    new OracleParameter(":usercode", OracleDbType .NVarchar2,defectResponsible.UserCode ,ParameterDirection.Input),
+                                    new OracleParameter(":ujobsid", OracleDbType .Int32,defectResponsible .UJobsID ,ParameterDirection.Input),
+                                    new OracleParameter(":sjobsid", OracleDbType .Int32,defectResponsible .SJobsID ,ParameterDirection.Input),
                                     new OracleParameter(":accountid", OracleDbType .Int32 ,sUserInfo.AccountID,ParameterDirection.Input),
                                     new OracleParameter(":createuserid", OracleDbType .Int32 ,sUserInfo.UserID,ParameterDirection.Input),
                                     new OracleParameter(":updateuserid", OracleDbType .Int32 ,sUserInfo.UserID,ParameterDirection.Input)
                                 };
-                        db.ExecuteNonQuery(strSqlResp, oracleParametersA);
+                        db.ExecuteNonQuery(strSqlResp, oracleParameters);
                     }
                 }
                 //6.0 修改inproduction
@@ -329,12 +329,12 @@ values
       ,inp.isreworkflag      = '2'
       ,inp.semicheckid       = :srid
  where inp.barcode = :barcode";
-                oracleParametersA = new OracleParameter[]{
+                oracleParameters = new OracleParameter[]{
                         new OracleParameter(":pid", OracleDbType .Int32 ,entityobj .ReworkProcedureID ,ParameterDirection.Input),
                         new OracleParameter(":srid", OracleDbType .Int32 ,semiReworkID ,ParameterDirection.Input),
-                        new OracleParameter(":barcode", OracleDbType .NVarchar2 ,barocde ,ParameterDirection.Input)
+                        new OracleParameter(":barcode", OracleDbType .NVarchar2 ,barcode ,ParameterDirection.Input)
                     };
-                db.ExecuteNonQuery(strSql, oracleParametersA);
+                db.ExecuteNonQuery(strSql, oracleParameters);
                 db.Commit();
                 return result;
             }
@@ -371,7 +371,7 @@ values
                 }
                 //2.0 连接数据库
                 db.Connect();
-                string barocde = entityobj.BarCode;
+                string barcode = entityobj.BarCode;
                 /**3.1 验证条码：
                 a)判断条码对应记录是否存在InProductionID为空；
                 b)验证产品状态：
@@ -382,47 +382,47 @@ values
                 5)验证实体内的semicheckid与对应InProduction记录中得SemiCheckID一致，不一致则提示条码已重新登记半检返修，不可编辑
                 **/
                 string strSql = "select * from TP_PM_InProduction where BarCode=:BarCode for update";
-                OracleParameter[] oracleParametersA = new OracleParameter[] { new OracleParameter(":BarCode", OracleDbType.NVarchar2, barocde, ParameterDirection.Input) };
-                DataTable resultDt = db.GetSqlResultToDt(strSql, oracleParametersA);
+                OracleParameter[] oracleParameters = new OracleParameter[] { new OracleParameter(":BarCode", OracleDbType.NVarchar2, barcode, ParameterDirection.Input) };
+                DataTable resultDt = db.GetSqlResultToDt(strSql, oracleParameters);
                 if (resultDt == null || resultDt.Rows.Count == 0)
                 {
                     result.Result = -1;
-                    result.Message = "条码[" + barocde + "]不在在产流程";
+                    result.Message = "条码[" + barcode + "]不在在产流程";
                     return result;
                 }
                 DataRow dr = resultDt.Rows[0];
                 if (dr["InScrapFlag"].ToString() == "1")
                 {
                     result.Result = -2;
-                    result.Message = "条码[" + barocde + "]已经报损待审批";
+                    result.Message = "条码[" + barcode + "]已经报损待审批";
                     return result;
                 }
                 if (!string.IsNullOrEmpty(dr["KilnCarID"].ToString()))
                 {
                     result.Result = -3;
-                    result.Message = "条码[" + barocde + "]已经在窑车[" + dr["KilnCarName"].ToString() + "]";
+                    result.Message = "条码[" + barcode + "]已经在窑车[" + dr["KilnCarName"].ToString() + "]";
                     return result;
                 }
                 if (dr["IsReworkFlag"].ToString() == "1")
                 {
                     result.Result = -4;
-                    result.Message = "条码[" + barocde + "]已半检返工";
+                    result.Message = "条码[" + barcode + "]已半检返工";
                     return result;
                 }
                 if (dr["IsReworkFlag"].ToString() != "2")
                 {
                     result.Result = -5;
-                    result.Message = "条码[" + barocde + "]未半检返修";
+                    result.Message = "条码[" + barcode + "]未半检返修";
                     return result;
                 }
                 if (Convert.ToInt32(dr["SemiCheckID"]) != entityobj.SemiReworkID)
                 {
                     result.Result = -6;
-                    result.Message = "条码[" + barocde + "]已重新登记半检返修";
+                    result.Message = "条码[" + barcode + "]已重新登记半检返修";
                     return result;
                 }
                 //3.0 退出编辑
-                oracleParametersA = new OracleParameter[] { 
+                oracleParameters = new OracleParameter[] { 
                             new OracleParameter(":userid", OracleDbType .Int32 ,sUserInfo .UserID ,ParameterDirection.Input),
                             new OracleParameter(":usercode", OracleDbType .NVarchar2,sUserInfo .UserCode ,ParameterDirection.Input),
                             new OracleParameter(":SemiReworkID", OracleDbType .Int32 ,entityobj .SemiReworkID ,ParameterDirection.Input),
@@ -435,17 +435,17 @@ values
       ,UpdateTime      = sysdate
       ,UpdateUserID    = :userid
  where SemiReworkID = :SemiReworkID";
-                db.ExecuteNonQuery(strSql, oracleParametersA);
+                db.ExecuteNonQuery(strSql, oracleParameters);
                 //4.0 修改inproduction
                 strSql = @"update tp_pm_inproduction inp
    set inp.reworkprocedureid = null
       ,inp.isreworkflag      = '0'
       ,inp.semicheckid       = null
  where inp.barcode = :barcode";
-                oracleParametersA = new OracleParameter[]{
-                        new OracleParameter(":barcode", OracleDbType .NVarchar2 ,barocde ,ParameterDirection.Input)
+                oracleParameters = new OracleParameter[]{
+                        new OracleParameter(":barcode", OracleDbType .NVarchar2 ,barcode ,ParameterDirection.Input)
                     };
-                db.ExecuteNonQuery(strSql, oracleParametersA);
+                db.ExecuteNonQuery(strSql, oracleParameters);
                 db.Commit();
                 return result;
             }

@@ -367,7 +367,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 }
 
                 sql = "select SEQ_PM_SemiRework_ID.nextval from dual";
-                object objectId = dbHelper.GetSqlResultToObj(sql);
+                object semiReworkID = dbHelper.GetSqlResultToObj(sql);
 
 
                 string headCMD = @"insert into tp_pm_semirework
@@ -431,7 +431,7 @@ values
 ";
 
                 parms = new OracleParameter[] { 
-                    new OracleParameter(":SEMIREWORKID",OracleDbType.Int32,objectId,ParameterDirection.Input),
+                    new OracleParameter(":SEMIREWORKID",OracleDbType.Int32,semiReworkID,ParameterDirection.Input),
                     new OracleParameter(":BarCode",OracleDbType.NVarchar2,barcode,ParameterDirection.Input),
                     new OracleParameter(":PRODUCTIONLINEID",OracleDbType.Int32,dr["PRODUCTIONLINEID"],ParameterDirection.Input),
                     new OracleParameter(":PROCEDUREID",OracleDbType.Int32,dr["PROCEDUREID"],ParameterDirection.Input),
@@ -527,12 +527,12 @@ values
                 foreach (var def in entityobj.SemiReworkDefects)
                 {
                     sql = "select SEQ_PM_SEMIREWORKDEFECT_ID.nextval from dual";
-                    object objectId2 = dbHelper.GetSqlResultToObj(sql);
+                    object semiReworkDefectID = dbHelper.GetSqlResultToObj(sql);
 
 
                     parms = new OracleParameter[] { 
-                        new OracleParameter(":SEMIREWORKDEFECTID",OracleDbType.Int32,objectId2,ParameterDirection.Input),
-                        new OracleParameter(":SEMIREWORKID",OracleDbType.Int32,objectId,ParameterDirection.Input),
+                        new OracleParameter(":SEMIREWORKDEFECTID",OracleDbType.Int32,semiReworkDefectID,ParameterDirection.Input),
+                        new OracleParameter(":SEMIREWORKID",OracleDbType.Int32,semiReworkID,ParameterDirection.Input),
                         new OracleParameter(":DEFECTID",OracleDbType.Int32,def.DefectID,ParameterDirection.Input),
                          new OracleParameter(":DEFECTCODE",OracleDbType.NVarchar2,def.DefectCode,ParameterDirection.Input),
                         new OracleParameter(":DEFECTNAME",OracleDbType.NVarchar2,def.DefectName,ParameterDirection.Input),
@@ -554,9 +554,9 @@ values
 
                     foreach (var rsp in def.DefectResponsibles)
                     {
-                        parms = new OracleParameter[] { new OracleParameter(":semireworkdefectid",OracleDbType.Int32,objectId2,ParameterDirection.Input),
+                        parms = new OracleParameter[] { new OracleParameter(":semireworkdefectid",OracleDbType.Int32,semiReworkDefectID,ParameterDirection.Input),
                         new OracleParameter(":staffid",OracleDbType.Int32,rsp.StaffID,ParameterDirection.Input),
-                        new OracleParameter(":semireworkid",OracleDbType.Int32,objectId,ParameterDirection.Input),
+                        new OracleParameter(":semireworkid",OracleDbType.Int32,semiReworkID,ParameterDirection.Input),
                         new OracleParameter(":userid",OracleDbType.Int32,rsp.UserID,ParameterDirection.Input),
                          new OracleParameter(":usercode",OracleDbType.NVarchar2,rsp.UserCode,ParameterDirection.Input),
                         new OracleParameter(":ujobsid",OracleDbType.Int32,rsp.UJobsID,ParameterDirection.Input),
@@ -576,7 +576,7 @@ values
  where inp.barcode = :barcode";
                 parms = new OracleParameter[] { 
                     new OracleParameter(":pid",OracleDbType.Int32,entityobj.ReworkProcedureID,ParameterDirection.Input),
-                    new OracleParameter(":srid",OracleDbType.Int32,objectId,ParameterDirection.Input),
+                    new OracleParameter(":srid",OracleDbType.Int32,semiReworkID,ParameterDirection.Input),
                     new OracleParameter(":barcode",OracleDbType.NVarchar2,barcode,ParameterDirection.Input)};
 
                 dbHelper.ExecuteNonQuery(inpCmd, parms);
