@@ -392,8 +392,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
           {
             new OracleParameter(":accountID", OracleDbType.Decimal, user.AccountID, System.Data.ParameterDirection.Input)
           };
-        IDataParameter[] param = sqlparam;
-        DataTable dt_SysSetting = dbconn.GetSqlResultToDt(strSql, param);
+        DataTable dt_SysSetting = dbconn.GetSqlResultToDt(strSql, sqlparam);
 
         strSql = @"SELECT g.PLATELIMITNUM
   FROM tp_mst_goods g

@@ -272,10 +272,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                         }
                         else
                         {
-                            foreach (var item in classesResult.Rows)
+                            foreach (DataRow row in classesResult.Rows)
                             {
-                                var row = item as DataRow;
-
                                 classesIDMap.Add(row["UserID"].ToString(), row["ClassesSettingID"].ToString());
                             }
                         }
@@ -428,10 +426,8 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                         }
                         else
                         {
-                            foreach (var item in classesResult.Rows)
+                            foreach (DataRow row in classesResult.Rows)
                             {
-                                var row = item as DataRow;
-
                                 classesIDMap.Add(row["UserID"].ToString(), row["ClassesSettingID"].ToString());
                             }
                         }
@@ -648,10 +644,8 @@ WHERE GroutingLineID = :GroutingLineID";
                         DataRow[] rows = detailInfo.Select("GroutingLineID = " + row["GroutingLineID"].ToString()
                             + " and GroutingBatchNo = " + row["GroutingBatchNo"].ToString());
 
-                        foreach (var item in rows)
+                        foreach (DataRow dRow in rows)
                         {
-                            var dRow = item as DataRow;
-
                             object rowLogoID = dRow["logoID"];
 
                             if (rowLogoID == null || rowLogoID == DBNull.Value)

@@ -302,7 +302,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 sbSql.Append(" AND EXISTS (SELECT 1 FROM TP_PC_GroutingLineDetail GLD WHERE GL.GroutingLineID = GLD.GroutingLineID AND GLD.ValueFlag = '1' AND GLD.GMouldStatus=1)");
 
                 #region 查询条件
-                if ((object)se != null)
+                if (se != null)
                 {
                     if (!string.IsNullOrEmpty(se.GroutingLineCode))
                     {

@@ -82,7 +82,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
 
                 int? _Auditor = null;
                 DateTime? _AuditDate = null;
-                if (!((int)AuditStatus.Saving).GetHashCode().Equals(cre.Properties["AuditStatus"]))
+                if (!((int)AuditStatus.Saving).Equals(cre.Properties["AuditStatus"]))
                 {
                     _Auditor = userInfo.UserID;
                     _AuditDate = DateTime.Now;
@@ -181,7 +181,7 @@ VALUES
                             new OracleParameter(":GroutingUserCode",OracleDbType.NVarchar2,cre.Properties["GroutingUserCode"], ParameterDirection.Input), 
                             new OracleParameter(":GroutingNum",OracleDbType.Decimal,cre.Properties["GroutingNum"], ParameterDirection.Input),
                             new OracleParameter(":ScrapType",OracleDbType.Char,cre.Properties["ScrapType"], ParameterDirection.Input), 
-                            new OracleParameter(":ResponType",OracleDbType.Char,(int)ScrapResponType.Giving.GetHashCode(), ParameterDirection.Input),  
+                            new OracleParameter(":ResponType",OracleDbType.Char,(int)ScrapResponType.Giving, ParameterDirection.Input),  
                             new OracleParameter(":ScrapDate",OracleDbType.Date,Convert.ToDateTime(cre.Properties["ScrapDate"]),ParameterDirection.Input),
                             new OracleParameter(":ScrapRreasonID",OracleDbType.Int32,cre.Properties["ScrapRreasonID"], ParameterDirection.Input), 
                             new OracleParameter(":ResponUserID",OracleDbType.Int32,cre.Properties["ResponUserID"], ParameterDirection.Input),  
@@ -294,7 +294,7 @@ VALUES
                     {
                         new OracleParameter(":in_ScrapProductID",OracleDbType.Int32,iSPId, ParameterDirection.Input), 
                         new OracleParameter(":in_ScrapType",OracleDbType.Char,cre.Properties["ScrapType"], ParameterDirection.Input), 
-                        new OracleParameter(":in_ResponType",OracleDbType.Char,(int)ScrapResponType.Giving.GetHashCode(), ParameterDirection.Input),  
+                        new OracleParameter(":in_ResponType",OracleDbType.Char,(int)ScrapResponType.Giving, ParameterDirection.Input),  
                         new OracleParameter(":in_ScrapDate",OracleDbType.Date,Convert.ToDateTime(cre.Properties["ScrapDate"]),ParameterDirection.Input),
                         new OracleParameter(":in_ScrapRreasonID",OracleDbType.Int32,cre.Properties["ScrapRreasonID"], ParameterDirection.Input), 
                         new OracleParameter(":in_ResponUserID",OracleDbType.Int32,cre.Properties["ResponUserID"], ParameterDirection.Input),  

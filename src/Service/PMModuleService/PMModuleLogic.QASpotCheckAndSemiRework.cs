@@ -487,8 +487,7 @@ VALUES
             try
             {
                 conn.Open();
-                string sql = "";
-                sql = "SELECT r.FunctionCode FROM TP_MST_UserRight R WHERE r.FunctionCode='06200104' AND R.UserID = :UserID";
+                string sql = "SELECT r.FunctionCode FROM TP_MST_UserRight R WHERE r.FunctionCode='06200104' AND R.UserID = :UserID";
                 IDataParameter[] parms =
                 {
                     new OracleParameter(":UserID",OracleDbType.Int32,userInfo.UserID, ParameterDirection.Input),
