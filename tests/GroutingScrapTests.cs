@@ -10,9 +10,9 @@ using Xunit;
 namespace PMModuleService.Tests
 {
     /// <summary>
-    /// 口坯成型报损的测试数据（J07～J09共用）
+    /// 口坯成型报损的测试数据（成型报损、审核、撤销共用）
     /// </summary>
-    internal static class J07Scrap
+    internal static class GroutingScrapRows
     {
         /// <summary>
         /// 注浆明细一件（返回条码）
@@ -88,7 +88,7 @@ namespace PMModuleService.Tests
         }
     }
 
-    public class J07_GroutingScrapTests
+    public class GroutingScrapTests
     {
         /// <summary>
         /// 责任人一览（GetGroutingScrapProduct的员工表的列）
@@ -116,10 +116,10 @@ namespace PMModuleService.Tests
                 "INSERT INTO TP_MST_UserStaff (UserID, StaffID, UJobsID) VALUES (" + user.UserID + ", " + staffB + ", 31)",
                 "INSERT INTO TP_HR_Staff (StaffID, StaffCode, StaffName, Jobs, StaffStatus) VALUES (" + staffA + ", 'SA', '甲', 32, 1)",
                 "INSERT INTO TP_HR_Staff (StaffID, StaffCode, StaffName, Jobs, StaffStatus) VALUES (" + staffB + ", 'SB', '乙', 32, 1)");
-            string barCode = J07Scrap.Detail(user);
+            string barCode = GroutingScrapRows.Detail(user);
 
             // 新建：报损单、责任人、注浆明细
-            ClientRequestEntity cre = J07Scrap.Request(user, barCode);
+            ClientRequestEntity cre = GroutingScrapRows.Request(user, barCode);
             Assert.Equal("L7", cre.Properties["GroutingLineCode"]);
             cre.Data = Staff(staffA, user.UserID, user.UserCode);
             ServiceResultEntity sre = PMModuleLogic.SaveGroutingScrapProduct(cre, user);
@@ -154,7 +154,7 @@ namespace PMModuleService.Tests
             }
 
             // 编辑：责任人换成乙，报损信息更新，审核状态以外的值
-            cre = J07Scrap.Request(user, barCode, id);
+            cre = GroutingScrapRows.Request(user, barCode, id);
             cre.Properties["ScrapType"] = "0";
             cre.Properties["ScrapRreasonID"] = 6;
             cre.Properties["Remarks"] = "变形";
@@ -177,13 +177,13 @@ namespace PMModuleService.Tests
             var cases = new[]
             {
                 (Bar: "NOSUCH" + TestDb.NextID(), Result: -99),
-                (Bar: J07Scrap.Detail(user, groutingFlag: "0"), Result: -100),
-                (Bar: J07Scrap.Detail(user, deliverFlag: "1"), Result: -101),
-                (Bar: J07Scrap.Detail(user, scrapFlag: "1"), Result: -102),
+                (Bar: GroutingScrapRows.Detail(user, groutingFlag: "0"), Result: -100),
+                (Bar: GroutingScrapRows.Detail(user, deliverFlag: "1"), Result: -101),
+                (Bar: GroutingScrapRows.Detail(user, scrapFlag: "1"), Result: -102),
             };
             foreach (var c in cases)
             {
-                ServiceResultEntity sre = PMModuleLogic.SaveGroutingScrapProduct(J07Scrap.Request(user, c.Bar), user);
+                ServiceResultEntity sre = PMModuleLogic.SaveGroutingScrapProduct(GroutingScrapRows.Request(user, c.Bar), user);
                 Assert.Equal(c.Result, sre.Result);
                 Assert.Equal(ServiceResultStatus.Other, sre.Status);
             }
@@ -196,9 +196,9 @@ namespace PMModuleService.Tests
             SUserInfo user = TestDb.NewUser();
             int reason = TestDb.NextID();
             TestDb.Exec("INSERT INTO TP_MST_ScrapReason (ScrapReasonID, ScrapReason) VALUES (" + reason + ", '开裂" + reason + "')");
-            string a = J07Scrap.Detail(user), b = J07Scrap.Detail(user);
-            J07Scrap.Save(user, a);
-            ClientRequestEntity cre = J07Scrap.Request(user, b);
+            string a = GroutingScrapRows.Detail(user), b = GroutingScrapRows.Detail(user);
+            GroutingScrapRows.Save(user, a);
+            ClientRequestEntity cre = GroutingScrapRows.Request(user, b);
             cre.Properties["ScrapRreasonID"] = reason;
             cre.Properties["ScrapDate"] = new DateTime(2024, 5, 9);
             cre.Properties["Remarks"] = "气泡";

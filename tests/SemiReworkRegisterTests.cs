@@ -8,9 +8,9 @@ using Xunit;
 namespace PMModuleService.Tests
 {
     /// <summary>
-    /// 半检返工测试数据（J15-J17共用）
+    /// 半检返工测试数据（返工登记、编辑、一览共用）
     /// </summary>
-    internal static class J15Rework
+    internal static class SemiReworkRows
     {
         /// <summary>
         /// 在产条码：产线、当前工序id、返工工序rp、完成工号id及其员工、班次、生产数据（ID均为id）
@@ -86,7 +86,7 @@ namespace PMModuleService.Tests
         }
     }
 
-    public class J15_SemiReworkRegisterTests
+    public class SemiReworkRegisterTests
     {
         /// <summary>
         /// 检查条码→返修工序→已过工序→责任人→登记，登记后条码转为编辑
@@ -95,32 +95,32 @@ namespace PMModuleService.Tests
         public void RegisterRework()
         {
             var user = TestDb.NewUser();
-            string bc = J15Rework.Product(user, out int id, out int rp);
+            string bc = SemiReworkRows.Product(user, out int id, out int rp);
             Assert.Equal(0, Convert.ToInt32(PMModuleLogic.CheckSemiReworkBarcode(bc).Result));
 
             DataTable procs = PMModuleLogic.GetSemiReworkProcedure(bc, user).Data.Tables[0];
-            Assert.Equal(rp, Convert.ToInt32(J15Rework.One(procs)["ProcedureID"]));
-            DataRow pass = J15Rework.One(PMModuleLogic.GetSemiReworkPassProcedure(bc).Data.Tables[0]);
+            Assert.Equal(rp, Convert.ToInt32(SemiReworkRows.One(procs)["ProcedureID"]));
+            DataRow pass = SemiReworkRows.One(PMModuleLogic.GetSemiReworkPassProcedure(bc).Data.Tables[0]);
             Assert.Equal(new object[] { id, id, "W" + id, "成型" }, new[] { pass["ProductionDataID"], pass["ProcedureID"], pass["UserCode"], pass["ProcedureName"] });
             foreach (var staff in new[] { PMModuleLogic.GetSemiReworkDefectStaffByProductionDataID(id), PMModuleLogic.GetSemiReworkDefectStaffByUserID(id) })
             {
-                DataRow s = J15Rework.One(staff.Data.Tables[0]);
+                DataRow s = SemiReworkRows.One(staff.Data.Tables[0]);
                 Assert.Equal(new object[] { id, "S" + id, 7, 8 }, new[] { s["StaffID"], s["StaffCode"], s["UJobsID"], s["SJobsID"] });
             }
 
-            Assert.Equal(1, PMModuleLogic.AddSemiRework(J15Rework.Entity(bc, rp, "D1"), user).Result);
+            Assert.Equal(1, PMModuleLogic.AddSemiRework(SemiReworkRows.Entity(bc, rp, "D1"), user).Result);
             var chk = PMModuleLogic.CheckSemiReworkBarcode(bc);
             Assert.Equal("返修", chk.Message);
             int srid = Convert.ToInt32(chk.Result);
-            Assert.Equal($"2/{rp}/{srid}", J15Rework.InProduction(bc));
+            Assert.Equal($"2/{rp}/{srid}", SemiReworkRows.InProduction(bc));
 
             DataSet ds = PMModuleLogic.GetSemiReworkByID(srid).Data;
-            DataRow head = J15Rework.One(ds.Tables["SemiRework"]);
+            DataRow head = SemiReworkRows.One(ds.Tables["SemiRework"]);
             Assert.Equal(new object[] { bc, "成型", "修坯", user.UserCode, "W" + id, "返修" },
                 new[] { head["BarCode"], head["ProcedureName"], head["ReworkProcedurename"], head["SemiReworkUserCode"], head["UserCode"], head["Remarks"] });
-            DataRow def = J15Rework.One(ds.Tables["SemiReworkDefect"]);
+            DataRow def = SemiReworkRows.One(ds.Tables["SemiReworkDefect"]);
             Assert.Equal(new object[] { "D1", id, "P" + id, "工人" }, new[] { def["DefectCode"], def["DefectProductionDataID"], def["DefectProcedureCode"], def["DefectUserName"] });
-            DataRow rps = J15Rework.One(ds.Tables["SemiReworkRPS"]);
+            DataRow rps = SemiReworkRows.One(ds.Tables["SemiReworkRPS"]);
             Assert.Equal(new object[] { def["SemiReworkDefectID"], "S" + id, 7, 8 }, new[] { rps["SemiReworkDefectID"], rps["StaffCode"], rps["UJobsID"], rps["SJobsID"] });
         }
 
@@ -131,12 +131,12 @@ namespace PMModuleService.Tests
         public void RefusesBarcodesThatCannotBeReworked()
         {
             var user = TestDb.NewUser();
-            string bc = J15Rework.Product(user, out _, out int rp);
-            SemiReworkEntity e = J15Rework.Entity(bc, rp, "D1");
+            string bc = SemiReworkRows.Product(user, out _, out int rp);
+            SemiReworkEntity e = SemiReworkRows.Entity(bc, rp, "D1");
 
             Assert.Equal(-1, PMModuleLogic.AddSemiRework(new SemiReworkEntity { BarCode = bc }, user).Result);
             string none = "X" + TestDb.NextID();
-            var missing = J15Rework.Entity(bc, rp, "D1");
+            var missing = SemiReworkRows.Entity(bc, rp, "D1");
             missing.BarCode = none;
             var r = PMModuleLogic.AddSemiRework(missing, user);
             Assert.Equal(-1, r.Result);
@@ -150,7 +150,7 @@ namespace PMModuleService.Tests
                 Assert.Equal(code, PMModuleLogic.CheckSemiReworkBarcode(bc).Result);
             }
             Assert.Equal(0L, TestDb.Scalar($"SELECT COUNT(*) FROM TP_PM_SemiRework WHERE BarCode = '{bc}'"));
-            Assert.Equal("1//", J15Rework.InProduction(bc));
+            Assert.Equal("1//", SemiReworkRows.InProduction(bc));
         }
     }
 }

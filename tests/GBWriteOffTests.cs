@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J13_GBWriteOffTests
+    public class GBWriteOffTests
     {
         /// <summary>
         /// 盘点结果的“条码:列值”（按条码排序）
@@ -25,11 +25,11 @@ namespace PMModuleService.Tests
         [Fact]
         public void ResultListsAndWriteOffAll()
         {
-            SUserInfo u = J11Rows.User();
+            SUserInfo u = GBCheckRows.User();
             int p = TestDb.NextID(), lv = TestDb.NextID();
-            string inp = J11Rows.Gdd(u), fin = J11Rows.Gdd(u), sp = J11Rows.Gdd(u), scr = J11Rows.Gdd(u), none = J11Rows.Gdd(u);
-            string counted = J11Rows.Gdd(u), surplus = J11Rows.Gdd(u, ", DeliverFlag", ", '1'");
-            int id = J11Rows.NewCheck(u);
+            string inp = GBCheckRows.Gdd(u), fin = GBCheckRows.Gdd(u), sp = GBCheckRows.Gdd(u), scr = GBCheckRows.Gdd(u), none = GBCheckRows.Gdd(u);
+            string counted = GBCheckRows.Gdd(u), surplus = GBCheckRows.Gdd(u, ", DeliverFlag", ", '1'");
+            int id = GBCheckRows.NewCheck(u);
             TestDb.Exec(
                 "INSERT INTO TP_PC_Procedure (ProcedureID, ProcedureName) VALUES (" + p + ", '施釉')",
                 "INSERT INTO TP_PM_InProduction (BarCode, ProcedureID, ProcedureTime) VALUES ('" + inp + "', " + p + ", SYSDATE)",
@@ -37,10 +37,10 @@ namespace PMModuleService.Tests
                 "INSERT INTO TP_SYS_GoodsLevelType (GoodsLevelTypeID, GoodsLevelTypeName) VALUES (" + lv + ", '废品')",
                 "INSERT INTO TP_PM_ScrapProduct (BarCode, GoodsLevelTypeID, AuditStatus, AuditDate) VALUES ('" + sp + "', " + lv + ", 1, SYSDATE)",
                 "UPDATE TP_PM_GroutingDailyDetail SET ScrapFlag = '1', ScrapTime = SYSDATE WHERE BarCode = '" + scr + "'");
-            PMModuleLogic.UpdateGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcode", counted));
-            PMModuleLogic.UpdateGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcode", surplus));
+            PMModuleLogic.UpdateGBChecked(u, GBCheckRows.Cre("CheckedID", id, "Barcode", counted));
+            PMModuleLogic.UpdateGBChecked(u, GBCheckRows.Cre("CheckedID", id, "Barcode", surplus));
 
-            DataSet ds = PMModuleLogic.GetAllGBCheckDetail(u, J11Rows.Cre("CheckedID", id)).Data;
+            DataSet ds = PMModuleLogic.GetAllGBCheckDetail(u, GBCheckRows.Cre("CheckedID", id)).Data;
             Assert.Equal(5, ds.Tables.Count);
             Assert.Equal(u.UserCode, ds.Tables["UserTable"].Rows[0]["usercode"]);
             Assert.Equal(new[] { inp + ":施釉", fin + ":生产完成", sp + ":废品", scr + ":成型损坯", none + ":" }.OrderBy(s => s),
@@ -49,11 +49,11 @@ namespace PMModuleService.Tests
             Assert.Equal(new[] { counted + ":" + u.UserCode }, Col(ds.Tables[2], "CheckedUserCode"));
             Assert.Equal(new[] { surplus + ":" + u.UserCode }, Col(ds.Tables[3], "CheckedUserCode"));
             Assert.Empty(ds.Tables[4].Rows);
-            Assert.Empty(PMModuleLogic.GetAllGBCheckDetail(TestDb.NewUser(), J11Rows.Cre("CheckedID", id)).Data.Tables[1].Rows);
+            Assert.Empty(PMModuleLogic.GetAllGBCheckDetail(TestDb.NewUser(), GBCheckRows.Cre("CheckedID", id)).Data.Tables[1].Rows);
 
             // 全部盘亏报损：未盘点的注浆明细报损，盘点标识为3
-            PMModuleLogic.SaveClearGBChecked(u, J11Rows.Cre("CheckedID", id));
-            ds = PMModuleLogic.GetAllGBCheckDetail(u, J11Rows.Cre("CheckedID", id)).Data;
+            PMModuleLogic.SaveClearGBChecked(u, GBCheckRows.Cre("CheckedID", id));
+            ds = PMModuleLogic.GetAllGBCheckDetail(u, GBCheckRows.Cre("CheckedID", id)).Data;
             Assert.Empty(ds.Tables[1].Rows);
             Assert.Equal(5, ds.Tables[4].Rows.Count);
             DataRow g = Gdd(none);
@@ -69,14 +69,14 @@ namespace PMModuleService.Tests
         [Fact]
         public void WriteOffSelected()
         {
-            SUserInfo u = J11Rows.User();
-            string b1 = J11Rows.Gdd(u), b2 = J11Rows.Gdd(u), b3 = J11Rows.Gdd(u);
-            int id = J11Rows.NewCheck(u);
-            string outside = J11Rows.Gdd(u);
-            PMModuleLogic.UpdateGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcode", b2));
-            PMModuleLogic.SaveClearGBChecked(u, J11Rows.Cre("CheckedID", id, "Barcodes", b1 + "," + b2 + "," + b3 + "," + outside));
-            Assert.Equal(new[] { b1, b3 }, J11Rows.Barcodes(id, " AND GBCheckedFlag = 3 AND CheckedUserID = " + u.UserID));
-            Assert.Equal(new[] { b2 }, J11Rows.Barcodes(id, " AND GBCheckedFlag = 1"));
+            SUserInfo u = GBCheckRows.User();
+            string b1 = GBCheckRows.Gdd(u), b2 = GBCheckRows.Gdd(u), b3 = GBCheckRows.Gdd(u);
+            int id = GBCheckRows.NewCheck(u);
+            string outside = GBCheckRows.Gdd(u);
+            PMModuleLogic.UpdateGBChecked(u, GBCheckRows.Cre("CheckedID", id, "Barcode", b2));
+            PMModuleLogic.SaveClearGBChecked(u, GBCheckRows.Cre("CheckedID", id, "Barcodes", b1 + "," + b2 + "," + b3 + "," + outside));
+            Assert.Equal(new[] { b1, b3 }, GBCheckRows.Barcodes(id, " AND GBCheckedFlag = 3 AND CheckedUserID = " + u.UserID));
+            Assert.Equal(new[] { b2 }, GBCheckRows.Barcodes(id, " AND GBCheckedFlag = 1"));
             Assert.Equal("1", Gdd(b1)["ScrapFlag"]);
             Assert.Equal("0", Gdd(b2)["ScrapFlag"]);
             Assert.Equal("0", Gdd(outside)["ScrapFlag"]);

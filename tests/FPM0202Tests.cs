@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J05_FPM0202Tests
+    public class FPM0202Tests
     {
         /// <summary>
         /// 注浆条码明细：在产工序、生产工号、替换记录
@@ -17,11 +17,11 @@ namespace PMModuleService.Tests
         public void BarcodeDetails()
         {
             var u = TestDb.NewUser();
-            int d = J04Rows.Daily(u);
+            int d = GroutingDailyRows.Daily(u);
             string b1 = "B" + d, b2 = "C" + d;
-            J04Rows.Detail(u, d, b1, "1", "1");
-            J04Rows.Detail(u, d, b2, "1", "1");
-            J04Rows.Detail(u, d, null, "1", "1");
+            GroutingDailyRows.Detail(u, d, b1, "1", "1");
+            GroutingDailyRows.Detail(u, d, b2, "1", "1");
+            GroutingDailyRows.Detail(u, d, null, "1", "1");
             int p = TestDb.NextID(), pa = TestDb.NextID(), pb = TestDb.NextID(), px = TestDb.NextID();
             TestDb.Exec("INSERT INTO TP_MST_SystemSetting (SettingCode, SettingValue, AccountID) VALUES ('S_PM_024', '1', " + u.AccountID + ")",
                 "INSERT INTO TP_PC_Procedure (ProcedureID, ProcedureCode, ProcedureName, AccountID) VALUES (" + p + ", 'P" + p + "', 'PN" + p + "', " + u.AccountID + ")",
@@ -65,9 +65,9 @@ namespace PMModuleService.Tests
         public void ListsDoNotRepeatAcrossJoins()
         {
             var u = TestDb.NewUser();
-            int d = J04Rows.Daily(u);
+            int d = GroutingDailyRows.Daily(u);
             string b = "B" + d;
-            J04Rows.Detail(u, d, b, "1", "1");
+            GroutingDailyRows.Detail(u, d, b, "1", "1");
             TestDb.Exec("INSERT INTO TP_PM_ProductionData (ProductionDataID, BarCode, UserCode, AccountID) VALUES (" + TestDb.NextID() + ", '" + b + "', 'WA', " + u.AccountID + ")",
                 "INSERT INTO TP_PM_ProductionData (ProductionDataID, BarCode, UserCode, AccountID) VALUES (" + TestDb.NextID() + ", '" + b + "', 'WA', " + u.AccountID + ")",
                 "INSERT INTO TP_PM_BarCodeRecord (BarCode, NewBarCode, FinalBarCode, AccountID, CreateTime) VALUES ('O" + d + "', 'P" + d + "', '" + b + "', " + u.AccountID + ", TO_DATE('2024-05-06','YYYY-MM-DD'))",

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    /// <summary>J1 注浆过磨管理（FPM0101）的查询</summary>
-    public class J01_GroutingQueryTests
+    /// <summary>注浆过磨管理（FPM0101）的查询</summary>
+    public class GroutingQueryTests
     {
         private static int Count(SUserInfo u, FPM0101_SE se)
         {
@@ -21,12 +21,12 @@ namespace PMModuleService.Tests
         [Fact]
         public void InitAndQuery()
         {
-            SUserInfo u = J0Seed.User();
-            int today = J0Seed.Daily(u, DateTime.Today, "J1A" + u.UserID, null);
-            int yesterday = J0Seed.Daily(u, DateTime.Today.AddDays(-1), "J1B" + u.UserID);
+            SUserInfo u = GroutingSeed.User();
+            int today = GroutingSeed.Daily(u, DateTime.Today, "GQA" + u.UserID, null);
+            int yesterday = GroutingSeed.Daily(u, DateTime.Today.AddDays(-1), "GQB" + u.UserID);
             int logo = TestDb.NextID();
-            TestDb.Exec(J0Seed.Ins("TP_MST_GMouldType", "GMouldTypeID, GMouldTypeName, AccountID, ValueFlag", logo, "停用", u.AccountID, "0"),
-                J0Seed.Ins("TP_MST_Logo", "LogoID, LogoCode, LogoName", logo, "LC", "商标"),
+            TestDb.Exec(GroutingSeed.Ins("TP_MST_GMouldType", "GMouldTypeID, GMouldTypeName, AccountID, ValueFlag", logo, "停用", u.AccountID, "0"),
+                GroutingSeed.Ins("TP_MST_Logo", "LogoID, LogoCode, LogoName", logo, "LC", "商标"),
                 "UPDATE TP_PM_GroutingDailyDetail SET LogoID = " + logo + " WHERE GroutingDailyID = " + yesterday);
 
             Assert.Equal(2, PMModuleLogic.GetFPM0101IData(u).Data.Tables[0].Rows.Count);
@@ -40,19 +40,19 @@ namespace PMModuleService.Tests
 
             DataTable byIds = PMModuleLogic.GetFPM0101SData(u, today.ToString()).Data.Tables[0];
             Assert.Equal(2, byIds.Rows.Count);
-            Assert.Equal("J1A" + u.UserID, byIds.Rows[0]["BarCode"]);
+            Assert.Equal("GQA" + u.UserID, byIds.Rows[0]["BarCode"]);
         }
 
         /// <summary>查询条件：日期范围、条码有无、交坯时间（结束日含当天）；无结果为数据未找到</summary>
         [Fact]
         public void Filters_AndNotFound()
         {
-            SUserInfo u = J0Seed.User();
+            SUserInfo u = GroutingSeed.User();
             DateTime d = DateTime.Today;
-            int today = J0Seed.Daily(u, d, "J1C" + u.UserID, null);
-            J0Seed.Daily(u, d.AddDays(-1), "J1D" + u.UserID);
+            int today = GroutingSeed.Daily(u, d, "GQC" + u.UserID, null);
+            GroutingSeed.Daily(u, d.AddDays(-1), "GQD" + u.UserID);
             TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET DeliverFlag = '1', DeliverTime = TO_DATE('" + d.ToString("yyyy-MM-dd")
-                + " 23:30', 'YYYY-MM-DD HH24:MI') WHERE BarCode = 'J1C" + u.UserID + "'");
+                + " 23:30', 'YYYY-MM-DD HH24:MI') WHERE BarCode = 'GQC" + u.UserID + "'");
 
             Assert.Equal(2, Count(u, new FPM0101_SE { GroutingDateBegin = d }));
             Assert.Equal(1, Count(u, new FPM0101_SE { GroutingDateEnd = d.AddDays(-1) }));
@@ -67,7 +67,7 @@ namespace PMModuleService.Tests
 
             // 只有某条成型线权限的用户只看到该线的记录
             SUserInfo other = new SUserInfo { UserID = TestDb.NextID(), AccountID = u.AccountID };
-            TestDb.Exec(J0Seed.Ins("TP_MST_UserPurview", "UserID, PurviewType, PurviewID", other.UserID, 6, today));
+            TestDb.Exec(GroutingSeed.Ins("TP_MST_UserPurview", "UserID, PurviewType, PurviewID", other.UserID, 6, today));
             Assert.Equal(2, Count(other, null));
         }
     }

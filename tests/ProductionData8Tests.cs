@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J10_ProductionData8Tests
+    public class ProductionData8Tests
     {
         /// <summary>
         /// 生产数据一件（2024-05-06 10:00 登记）

@@ -10,9 +10,9 @@ using Xunit;
 namespace PMModuleService.Tests
 {
     /// <summary>
-    /// 打胶盘点的测试数据（J11-J13共用）
+    /// 打胶盘点的测试数据（盘点单、盘点计数、盘点核销共用）
     /// </summary>
-    internal static class J11Rows
+    internal static class GBCheckRows
     {
         /// <summary>
         /// 新账套（有账务日期）与登录用户
@@ -95,61 +95,61 @@ namespace PMModuleService.Tests
         }
     }
 
-    public class J11_GBCheckTests
+    public class GBCheckTests
     {
         [Fact]
         public void CreateEditDisable()
         {
-            SUserInfo u = J11Rows.User();
+            SUserInfo u = GBCheckRows.User();
             var s2 = TestDb.NewUser();
             s2.AccountID = u.AccountID;
-            J11Rows.Staff(s2);
-            string b1 = J11Rows.Gdd(u);
-            var cre = J11Rows.Cre("CheckedID", 0, "CheckedName", "N1", "Remarks", "R1");
-            cre.Data = J11Rows.Users(u, null);
+            GBCheckRows.Staff(s2);
+            string b1 = GBCheckRows.Gdd(u);
+            var cre = GBCheckRows.Cre("CheckedID", 0, "CheckedName", "N1", "Remarks", "R1");
+            cre.Data = GBCheckRows.Users(u, null);
             Assert.NotNull(PMModuleLogic.SaveGBChecked(u, cre));
 
-            DataTable list = PMModuleLogic.GetAllGBCheckList(u, J11Rows.Cre()).Data.Tables[0];
+            DataTable list = PMModuleLogic.GetAllGBCheckList(u, GBCheckRows.Cre()).Data.Tables[0];
             Assert.Single(list.Rows);
             int id = Convert.ToInt32(list.Rows[0]["gbcheckedid"]);
             Assert.StartsWith("GBC", list.Rows[0]["gbcheckedno"].ToString());
             Assert.Equal("N1", list.Rows[0]["gbcheckname"]);
             Assert.Equal(u.UserCode, list.Rows[0]["CreateUserCode"]);
             Assert.Equal(DateTime.Today, PMModuleLogic.GetGBCheckedList(u, null).Data.Tables[0].Rows[0]["AccountDate"]);
-            Assert.Equal(new[] { b1 }, J11Rows.Barcodes(id, " AND GBCheckedFlag = 0 AND ValueFlag = 1"));
+            Assert.Equal(new[] { b1 }, GBCheckRows.Barcodes(id, " AND GBCheckedFlag = 0 AND ValueFlag = 1"));
 
-            var info = PMModuleLogic.GetGBCheckedInfoForUpdate(u, J11Rows.Cre("CheckedID", id)).Data;
+            var info = PMModuleLogic.GetGBCheckedInfoForUpdate(u, GBCheckRows.Cre("CheckedID", id)).Data;
             Assert.Equal("R1", info.Tables[0].Rows[0]["remarks"]);
             Assert.Equal(new object[] { u.UserCode }, info.Tables[1].Rows.Cast<DataRow>().Select(r => r["usercode"]).ToArray());
 
             // 修改：名称、备注、盘点人员
-            cre = J11Rows.Cre("CheckedID", id, "CheckedName", "N2", "Remarks", "R2");
-            cre.Data = J11Rows.Users(s2);
+            cre = GBCheckRows.Cre("CheckedID", id, "CheckedName", "N2", "Remarks", "R2");
+            cre.Data = GBCheckRows.Users(s2);
             PMModuleLogic.SaveGBChecked(u, cre);
-            info = PMModuleLogic.GetGBCheckedInfoForUpdate(u, J11Rows.Cre("CheckedID", id)).Data;
+            info = PMModuleLogic.GetGBCheckedInfoForUpdate(u, GBCheckRows.Cre("CheckedID", id)).Data;
             Assert.Equal("N2", info.Tables[0].Rows[0]["gbcheckname"]);
             Assert.Equal("R2", info.Tables[0].Rows[0]["remarks"]);
             Assert.Equal(new object[] { s2.UserCode }, info.Tables[1].Rows.Cast<DataRow>().Select(r => r["usercode"]).ToArray());
-            Assert.Equal(new[] { b1 }, J11Rows.Barcodes(id));
+            Assert.Equal(new[] { b1 }, GBCheckRows.Barcodes(id));
 
             // 作废：再次作废、不存在的盘点单为Other
-            Assert.Equal(ServiceResultStatus.Succeed, PMModuleLogic.DisableGBChecked(u, J11Rows.Cre("CheckedID", id)).Status);
-            Assert.Empty(PMModuleLogic.GetAllGBCheckList(u, J11Rows.Cre()).Data.Tables[0].Rows);
-            Assert.Equal(ServiceResultStatus.Other, PMModuleLogic.DisableGBChecked(u, J11Rows.Cre("CheckedID", id)).Status);
-            Assert.Equal(ServiceResultStatus.Other, PMModuleLogic.DisableGBChecked(u, J11Rows.Cre("CheckedID", TestDb.NextID())).Status);
+            Assert.Equal(ServiceResultStatus.Succeed, PMModuleLogic.DisableGBChecked(u, GBCheckRows.Cre("CheckedID", id)).Status);
+            Assert.Empty(PMModuleLogic.GetAllGBCheckList(u, GBCheckRows.Cre()).Data.Tables[0].Rows);
+            Assert.Equal(ServiceResultStatus.Other, PMModuleLogic.DisableGBChecked(u, GBCheckRows.Cre("CheckedID", id)).Status);
+            Assert.Equal(ServiceResultStatus.Other, PMModuleLogic.DisableGBChecked(u, GBCheckRows.Cre("CheckedID", TestDb.NextID())).Status);
 
             // 账务日期未设定的账套：盘点单照常创建，账务日期为空
             SUserInfo n = TestDb.NewUser();
-            J11Rows.Staff(n);
-            string b2 = J11Rows.Gdd(n);
-            Assert.Equal(new[] { b2 }, J11Rows.Barcodes(J11Rows.NewCheck(n)));
+            GBCheckRows.Staff(n);
+            string b2 = GBCheckRows.Gdd(n);
+            Assert.Equal(new[] { b2 }, GBCheckRows.Barcodes(GBCheckRows.NewCheck(n)));
             Assert.Equal(DBNull.Value, PMModuleLogic.GetGBCheckedList(n, null).Data.Tables[0].Rows[0]["AccountDate"]);
         }
 
         [Fact]
         public void CreateTakesOnlyMatchingGroutedPieces()
         {
-            SUserInfo u = J11Rows.User();
+            SUserInfo u = GBCheckRows.User();
             int g1 = TestDb.NextID(), g2 = TestDb.NextID(), g3 = TestDb.NextID(), l1 = TestDb.NextID(), l2 = TestDb.NextID(), l3 = TestDb.NextID();
             TestDb.Exec(
                 "INSERT INTO TP_MST_GoodsType (GoodsTypeID, GoodsTypeCode) VALUES (" + g1 + ", 'T01')",
@@ -161,33 +161,33 @@ namespace PMModuleService.Tests
                 "INSERT INTO TP_PC_GroutingLine (GroutingLineID, BuildingNo, FloorNo) VALUES (" + l2 + ", 'B', '2')",
                 "INSERT INTO TP_PC_GroutingLine (GroutingLineID, BuildingNo, FloorNo) VALUES (" + l3 + ", 'A', '3')");
             string c = ", GoodsID, GroutingLineID";
-            string ok = J11Rows.Gdd(u, c, ", " + g1 + ", " + l1);
-            J11Rows.Gdd(u, c, ", " + g1 + ", " + l2);
-            J11Rows.Gdd(u, c, ", " + g1 + ", " + l3);
-            J11Rows.Gdd(u, c, ", " + g2 + ", " + l1);
-            J11Rows.Gdd(u, c, ", " + g3 + ", " + l1);
+            string ok = GBCheckRows.Gdd(u, c, ", " + g1 + ", " + l1);
+            GBCheckRows.Gdd(u, c, ", " + g1 + ", " + l2);
+            GBCheckRows.Gdd(u, c, ", " + g1 + ", " + l3);
+            GBCheckRows.Gdd(u, c, ", " + g2 + ", " + l1);
+            GBCheckRows.Gdd(u, c, ", " + g3 + ", " + l1);
             foreach (string d in new[] { "2024-01-01", "2024-01-21" })
             {
-                TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET GroutingDate = TO_DATE('" + d + "', 'yyyy-mm-dd') WHERE BarCode = '" + J11Rows.Gdd(u, c, ", " + g1 + ", " + l1) + "'");
+                TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET GroutingDate = TO_DATE('" + d + "', 'yyyy-mm-dd') WHERE BarCode = '" + GBCheckRows.Gdd(u, c, ", " + g1 + ", " + l1) + "'");
             }
-            J11Rows.Gdd(u, c + ", DeliverFlag", ", " + g1 + ", " + l1 + ", '1'");
-            J11Rows.Gdd(u, c + ", ScrapFlag", ", " + g1 + ", " + l1 + ", '1'");
-            J11Rows.Gdd(u, c + ", ValueFlag", ", " + g1 + ", " + l1 + ", '0'");
-            TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET BarCode = NULL WHERE BarCode = '" + J11Rows.Gdd(u, c, ", " + g1 + ", " + l1) + "'");
-            J11Rows.Gdd(TestDb.NewUser(), c, ", " + g1 + ", " + l1);
+            GBCheckRows.Gdd(u, c + ", DeliverFlag", ", " + g1 + ", " + l1 + ", '1'");
+            GBCheckRows.Gdd(u, c + ", ScrapFlag", ", " + g1 + ", " + l1 + ", '1'");
+            GBCheckRows.Gdd(u, c + ", ValueFlag", ", " + g1 + ", " + l1 + ", '0'");
+            TestDb.Exec("UPDATE TP_PM_GroutingDailyDetail SET BarCode = NULL WHERE BarCode = '" + GBCheckRows.Gdd(u, c, ", " + g1 + ", " + l1) + "'");
+            GBCheckRows.Gdd(TestDb.NewUser(), c, ", " + g1 + ", " + l1);
 
-            int id = J11Rows.NewCheck(u, "BUILDINGNO", "A,C", "FLOORNO", "2,5", "DateBegin", new DateTime(2024, 1, 5),
+            int id = GBCheckRows.NewCheck(u, "BUILDINGNO", "A,C", "FLOORNO", "2,5", "DateBegin", new DateTime(2024, 1, 5),
                 "DateEnd", new DateTime(2024, 1, 20), "GoodsCodeList", g1 + "," + g3, "GoodsTypeCode", "T0");
-            Assert.Equal(new[] { ok }, J11Rows.Barcodes(id));
+            Assert.Equal(new[] { ok }, GBCheckRows.Barcodes(id));
         }
 
         [Fact]
         public void ListFilters()
         {
-            SUserInfo u = J11Rows.User();
-            J11Rows.NewCheck(u, "CheckedName", "甲一", "Remarks", "xy");
-            J11Rows.NewCheck(u, "CheckedName", "乙二", "Remarks", "zz");
-            Func<object[], int> count = kv => PMModuleLogic.GetAllGBCheckList(u, J11Rows.Cre(kv)).Data.Tables[0].Rows.Count;
+            SUserInfo u = GBCheckRows.User();
+            GBCheckRows.NewCheck(u, "CheckedName", "甲一", "Remarks", "xy");
+            GBCheckRows.NewCheck(u, "CheckedName", "乙二", "Remarks", "zz");
+            Func<object[], int> count = kv => PMModuleLogic.GetAllGBCheckList(u, GBCheckRows.Cre(kv)).Data.Tables[0].Rows.Count;
             Assert.Equal(2, count(new object[] { "gbcheckedno", "GBC", "datebegin", DateTime.Today, "dateend", DateTime.Today.AddDays(1) }));
             Assert.Equal(1, count(new object[] { "gbcheckname", "甲" }));
             Assert.Equal(1, count(new object[] { "remarks", "y" }));

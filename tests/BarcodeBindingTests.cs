@@ -8,14 +8,14 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    /// <summary>J3 注浆绑码查询（FPM0105）与注浆绑码（FPM0103）</summary>
-    public class J03_BarcodeBindingTests
+    /// <summary>注浆绑码查询（FPM0105）与注浆绑码（FPM0103）</summary>
+    public class BarcodeBindingTests
     {
         /// <summary>新用户与成型报损原因</summary>
         private static SUserInfo User()
         {
-            SUserInfo u = J0Seed.User();
-            TestDb.Exec(J0Seed.Ins("TP_MST_ScrapReason", "ScrapReasonID, ScrapReason, ScrapType, AccountID", TestDb.NextID(), "开裂", "0", u.AccountID));
+            SUserInfo u = GroutingSeed.User();
+            TestDb.Exec(GroutingSeed.Ins("TP_MST_ScrapReason", "ScrapReasonID, ScrapReason, ScrapType, AccountID", TestDb.NextID(), "开裂", "0", u.AccountID));
             return u;
         }
 
@@ -29,7 +29,7 @@ namespace PMModuleService.Tests
         public void BindBarcode_ThenScrapIt()
         {
             SUserInfo u = User();
-            int daily = J0Seed.Daily(u, DateTime.Today, null, null);
+            int daily = GroutingSeed.Daily(u, DateTime.Today, null, null);
             FPM0104_SE se = new FPM0104_SE { GroutingDate = DateTime.Today };
             DataTable list = PMModuleLogic.GetFPM0105SData(u, se).Data.Tables[0];
             Assert.Equal(daily, Convert.ToInt32(list.Rows[0]["GroutingDailyID"]));
@@ -37,7 +37,7 @@ namespace PMModuleService.Tests
 
             ServiceResultEntity r = PMModuleLogic.GetFPM0103Data(u, daily);
             Assert.Equal(1, r.Result);
-            string code = "J3A" + u.UserID;
+            string code = "BBA" + u.UserID;
             DataTable detail = r.Data.Tables["TP_PM_GroutingDailyDetail"];
             detail.Rows[0]["BarCode"] = code;
             detail.Rows[1]["ScrapFlag"] = "1";
@@ -64,20 +64,20 @@ namespace PMModuleService.Tests
         public void Refusals()
         {
             SUserInfo u = User();
-            int daily = J0Seed.Daily(u, DateTime.Today, null, null);
-            string used = "J3B" + u.UserID;
-            TestDb.Exec(J0Seed.Ins("TP_PM_UsedBarCode", "BarCode, BarCodeStatus, AccountID", used, "1", u.AccountID));
+            int daily = GroutingSeed.Daily(u, DateTime.Today, null, null);
+            string used = "BBB" + u.UserID;
+            TestDb.Exec(GroutingSeed.Ins("TP_PM_UsedBarCode", "BarCode, BarCodeStatus, AccountID", used, "1", u.AccountID));
 
             ServiceResultEntity r = PMModuleLogic.GetFPM0103Data(u, daily);
             r.Data.Tables[1].Rows[0]["BarCode"] = used;
-            r.Data.Tables[1].Rows[1]["BarCode"] = "J3C" + u.UserID;
+            r.Data.Tables[1].Rows[1]["BarCode"] = "BBC" + u.UserID;
             ServiceResultEntity s = PMModuleLogic.SetFPM0103Data(u, r.Data);
             Assert.Equal(ServiceResultStatus.Other, s.Status);
             Assert.Equal(1, s.OtherStatus);
             Assert.EndsWith(Environment.NewLine + used, s.Message);
-            Assert.Null(Status("J3C" + u.UserID));
+            Assert.Null(Status("BBC" + u.UserID));
 
-            r.Data.Tables[1].Rows[0]["BarCode"] = "J3D" + u.UserID;
+            r.Data.Tables[1].Rows[0]["BarCode"] = "BBD" + u.UserID;
             TestDb.Exec("UPDATE TP_PM_GroutingDaily SET UpdateUserID = 1 WHERE GroutingDailyID = " + daily);
             Assert.Equal(ServiceResultStatus.Modified, PMModuleLogic.SetFPM0103Data(u, r.Data).Status);
 

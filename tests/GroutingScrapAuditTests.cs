@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J08_GroutingScrapAuditTests
+    public class GroutingScrapAuditTests
     {
         /// <summary>
         /// 审核请求
@@ -25,7 +25,7 @@ namespace PMModuleService.Tests
         public void AuditOnceThenRefuse()
         {
             SUserInfo user = TestDb.NewUser();
-            int id = J07Scrap.Save(user, J07Scrap.Detail(user));
+            int id = GroutingScrapRows.Save(user, GroutingScrapRows.Detail(user));
 
             ServiceResultEntity sre = PMModuleLogic.AuditGroutingScrapProduct(Audit(id, 1), user);
             Assert.Equal(1, sre.Result);
@@ -41,7 +41,7 @@ namespace PMModuleService.Tests
             // 已审核、其他账套的报损单不能审核
             Assert.Equal(-99, PMModuleLogic.AuditGroutingScrapProduct(Audit(id, 1), user).Result);
             SUserInfo other = TestDb.NewUser();
-            int id2 = J07Scrap.Save(other, J07Scrap.Detail(other));
+            int id2 = GroutingScrapRows.Save(other, GroutingScrapRows.Detail(other));
             Assert.Equal(-99, PMModuleLogic.AuditGroutingScrapProduct(Audit(id2, 1), user).Result);
             Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT AuditStatus FROM TP_PM_GroutingScrapProduct WHERE ScrapProductID = " + id2)));
         }

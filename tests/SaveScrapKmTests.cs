@@ -9,9 +9,9 @@ using Xunit;
 namespace PMModuleService.Tests
 {
     /// <summary>
-    /// 注浆数据的准备（J4～J6共用）
+    /// 注浆数据的准备（报损、注浆条码明细、条码替换共用）
     /// </summary>
-    internal static class J04Rows
+    internal static class GroutingDailyRows
     {
         /// <summary>
         /// 注浆日报（同ID的成型线、模具类型、模具状态）
@@ -40,7 +40,7 @@ namespace PMModuleService.Tests
         }
     }
 
-    public class J04_SaveScrapKmTests
+    public class SaveScrapKmTests
     {
         /// <summary>
         /// 报损单：表头（日报ID、时间戳）与明细（改为指定的报损标识）
@@ -89,9 +89,9 @@ namespace PMModuleService.Tests
         public void ScrapAndUndoScrap()
         {
             var u = TestDb.NewUser();
-            int d = J04Rows.Daily(u);
-            int a = J04Rows.Detail(u, d, "B" + d);
-            int b = J04Rows.Detail(u, d, null);
+            int d = GroutingDailyRows.Daily(u);
+            int a = GroutingDailyRows.Detail(u, d, "B" + d);
+            int b = GroutingDailyRows.Detail(u, d, null);
 
             // a报损，b未修改（跳过）
             var r = PMModuleLogic.SaveScrapKm(Request(d, TimeStamp(d), (a, "1"), (b, null)), u);
@@ -118,10 +118,10 @@ namespace PMModuleService.Tests
         public void Refusals()
         {
             var u = TestDb.NewUser();
-            int d = J04Rows.Daily(u);
-            int ok = J04Rows.Detail(u, d, null);
-            int notGrouted = J04Rows.Detail(u, d, null, "0");
-            int delivered = J04Rows.Detail(u, d, "B" + d, "1", "1");
+            int d = GroutingDailyRows.Daily(u);
+            int ok = GroutingDailyRows.Detail(u, d, null);
+            int notGrouted = GroutingDailyRows.Detail(u, d, null, "0");
+            int delivered = GroutingDailyRows.Detail(u, d, "B" + d, "1", "1");
             object ts = TimeStamp(d);
 
             // 缺表、空表
@@ -138,7 +138,7 @@ namespace PMModuleService.Tests
 
             // 明细不在本账套：不提交
             var other = TestDb.NewUser();
-            int od = J04Rows.Detail(other, d, null);
+            int od = GroutingDailyRows.Detail(other, d, null);
             r = PMModuleLogic.SaveScrapKm(Request(d, ts, (ok, "1"), (od, "1")), u);
             Assert.Equal(-99, r.Result);
             Assert.Equal("0", Row(ok)["ScrapFlag"]);

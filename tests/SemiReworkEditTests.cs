@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J16_SemiReworkEditTests
+    public class SemiReworkEditTests
     {
         /// <summary>
         /// 编辑按钮：只有持有功能权限06200104的用户可编辑
@@ -28,33 +28,33 @@ namespace PMModuleService.Tests
         public void ViewEditAndCancelRework()
         {
             var user = TestDb.NewUser();
-            string bc = J15Rework.Product(user, out int id, out int rp);
-            int srid = J15Rework.Add(bc, rp, user);
+            string bc = SemiReworkRows.Product(user, out int id, out int rp);
+            int srid = SemiReworkRows.Add(bc, rp, user);
 
             DataSet view = PMModuleLogic.GetSemiReworkForPDAEdit(srid, user).Data;
-            Assert.Equal(bc, J15Rework.One(view.Tables["SemiRework"])["BarCode"]);
-            Assert.Equal("1", J15Rework.One(view.Tables["SemiReworkDefect"])["ValueFlag"].ToString());
-            Assert.Equal("S" + id, J15Rework.One(view.Tables["SemiReworkRPS"])["StaffCode"]);
+            Assert.Equal(bc, SemiReworkRows.One(view.Tables["SemiRework"])["BarCode"]);
+            Assert.Equal("1", SemiReworkRows.One(view.Tables["SemiReworkDefect"])["ValueFlag"].ToString());
+            Assert.Equal("S" + id, SemiReworkRows.One(view.Tables["SemiReworkRPS"])["StaffCode"]);
 
-            SemiReworkEntity e = J15Rework.Entity(bc, rp, "D2");
+            SemiReworkEntity e = SemiReworkRows.Entity(bc, rp, "D2");
             e.SemiReworkID = srid;
             e.Remarks = "改";
             Assert.Equal(1, PMModuleLogic.EditSemiRework(e, user).Result);
             int nid = Convert.ToInt32(PMModuleLogic.CheckSemiReworkBarcode(bc).Result);
             Assert.NotEqual(srid, nid);
-            Assert.Equal($"2/{rp}/{nid}", J15Rework.InProduction(bc));
+            Assert.Equal($"2/{rp}/{nid}", SemiReworkRows.InProduction(bc));
             foreach (string t in new[] { "TP_PM_SemiRework", "TP_PM_SemiReworkDefect", "TP_PM_SemiReworkRPS" })
             {
                 Assert.Equal(0L, TestDb.Scalar($"SELECT COUNT(*) FROM {t} WHERE SemiReworkID = {srid} AND ValueFlag = '1'"));
             }
             DataSet edited = PMModuleLogic.GetSemiReworkByID(nid).Data;
-            Assert.Equal("改", J15Rework.One(edited.Tables["SemiRework"])["Remarks"]);
-            Assert.Equal("D2", J15Rework.One(edited.Tables["SemiReworkDefect"])["DefectCode"]);
-            Assert.Equal("S" + id, J15Rework.One(edited.Tables["SemiReworkRPS"])["StaffCode"]);
+            Assert.Equal("改", SemiReworkRows.One(edited.Tables["SemiRework"])["Remarks"]);
+            Assert.Equal("D2", SemiReworkRows.One(edited.Tables["SemiReworkDefect"])["DefectCode"]);
+            Assert.Equal("S" + id, SemiReworkRows.One(edited.Tables["SemiReworkRPS"])["StaffCode"]);
 
             Assert.Equal(1, PMModuleLogic.CancelSemiRework(new SemiReworkEntity { BarCode = bc, SemiReworkID = nid }, user).Result);
-            Assert.Equal("0//", J15Rework.InProduction(bc));
-            DataRow head = J15Rework.One(PMModuleLogic.GetSemiReworkByID(nid).Data.Tables["SemiRework"]);
+            Assert.Equal("0//", SemiReworkRows.InProduction(bc));
+            DataRow head = SemiReworkRows.One(PMModuleLogic.GetSemiReworkByID(nid).Data.Tables["SemiRework"]);
             Assert.Equal(new object[] { "1", user.UserID, user.UserCode }, new[] { head["BackOutFlag"].ToString(), head["BackOutUserID"], head["BackOutUserCode"] });
             Assert.Equal(0, Convert.ToInt32(PMModuleLogic.CheckSemiReworkBarcode(bc).Result));
         }
@@ -66,8 +66,8 @@ namespace PMModuleService.Tests
         public void RefusesEditAndCancel()
         {
             var user = TestDb.NewUser();
-            string bc = J15Rework.Product(user, out _, out int rp);
-            SemiReworkEntity e = J15Rework.Entity(bc, rp, "D1");
+            string bc = SemiReworkRows.Product(user, out _, out int rp);
+            SemiReworkEntity e = SemiReworkRows.Entity(bc, rp, "D1");
             Func<int, object> edit = srid => { e.SemiReworkID = srid; return PMModuleLogic.EditSemiRework(e, user).Result; };
             Func<int, object> cancel = srid => PMModuleLogic.CancelSemiRework(new SemiReworkEntity { BarCode = e.BarCode, SemiReworkID = srid }, user).Result;
 
@@ -77,7 +77,7 @@ namespace PMModuleService.Tests
             Assert.Equal(-5, cancel(1));
             Assert.Equal(0L, TestDb.Scalar($"SELECT COUNT(*) FROM TP_PM_SemiRework WHERE BarCode = '{bc}'"));
 
-            int srid = J15Rework.Add(bc, rp, user);
+            int srid = SemiReworkRows.Add(bc, rp, user);
             var other = TestDb.NewUser();
             other.AccountID = user.AccountID;
             e.SemiReworkID = srid;

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    /// <summary>J2 注浆批次登记（FPM0104）与注浆日报的登记、编辑（FPM0102）</summary>
-    public class J02_GroutingDailyTests
+    /// <summary>注浆批次登记（FPM0104）与注浆日报的登记、编辑（FPM0102）</summary>
+    public class GroutingDailyTests
     {
         /// <summary>按画面的顺序取得成型线与模具，补上客户端填写的列，作为保存用的数据集</summary>
         private static DataSet Load(SUserInfo u, DateTime? date, string lineIDs)
@@ -22,12 +22,12 @@ namespace PMModuleService.Tests
             return r.Data;
         }
 
-        /// <summary>新登记：批次登记一览 → 成型线与模具 → 保存 → 用返回的ID查询（J1）</summary>
+        /// <summary>新登记：批次登记一览 → 成型线与模具 → 保存 → 用返回的ID查询（注浆过磨管理）</summary>
         [Fact]
         public void CreateDaily_ThenQueryByIds()
         {
-            SUserInfo u = J0Seed.User();
-            int line = J0Seed.Line(u, "A" + u.UserID);
+            SUserInfo u = GroutingSeed.User();
+            int line = GroutingSeed.Line(u, "A" + u.UserID);
             DateTime today = DateTime.Today;
 
             DataSet list = PMModuleLogic.GetFPM0104SData(u, new FPM0104_SE { GroutingDate = today }).Data;
@@ -57,10 +57,10 @@ namespace PMModuleService.Tests
         [Fact]
         public void EditDaily_UngroutMould()
         {
-            SUserInfo u = J0Seed.User();
-            int line = J0Seed.Line(u, "B" + u.UserID);
+            SUserInfo u = GroutingSeed.User();
+            int line = GroutingSeed.Line(u, "B" + u.UserID);
             int reason = TestDb.NextID();
-            TestDb.Exec(J0Seed.Ins("TP_MST_DataDictionary", "DictionaryID, DictionaryType, DictionaryValue, AccountID", reason, "未注浆原因", "缺浆", u.AccountID));
+            TestDb.Exec(GroutingSeed.Ins("TP_MST_DataDictionary", "DictionaryID, DictionaryType, DictionaryValue, AccountID", reason, "未注浆原因", "缺浆", u.AccountID));
             DataSet ds = Load(u, null, line.ToString());
             string ids = (string)PMModuleLogic.SetFPM0102Data(u, DateTime.Today, ds).Result;
 
@@ -90,9 +90,9 @@ namespace PMModuleService.Tests
         public void Save_Refusals()
         {
             DateTime yesterday = DateTime.Today.AddDays(-1);
-            SUserInfo u = J0Seed.User(true, yesterday);
+            SUserInfo u = GroutingSeed.User(true, yesterday);
             string code = "C" + u.UserID;
-            int line = J0Seed.Line(u, code);
+            int line = GroutingSeed.Line(u, code);
             DataSet ds = Load(u, null, line.ToString());
 
             ServiceResultEntity r = PMModuleLogic.SetFPM0102Data(u, DateTime.Today, ds);
@@ -110,7 +110,7 @@ namespace PMModuleService.Tests
             Assert.Contains("已被修改", r.Message);
             Assert.EndsWith(code, r.Message);
 
-            ServiceResultEntity edit = PMModuleLogic.GetFPM0102IData(u, J0Seed.Daily(u, yesterday, "x"));
+            ServiceResultEntity edit = PMModuleLogic.GetFPM0102IData(u, GroutingSeed.Daily(u, yesterday, "x"));
             edit.Data.Tables.RemoveAt(0);
             edit.Data.Tables[1].Rows[0]["Remarks"] = "改";
             TestDb.Exec("UPDATE TP_PM_GroutingDaily SET UpdateUserID = 1 WHERE AccountID = " + u.AccountID);
@@ -121,11 +121,11 @@ namespace PMModuleService.Tests
         [Fact]
         public void NoAccountDate_Refused()
         {
-            SUserInfo u = J0Seed.User(false);
-            int line = J0Seed.Line(u, "D" + u.UserID);
+            SUserInfo u = GroutingSeed.User(false);
+            int line = GroutingSeed.Line(u, "D" + u.UserID);
             Assert.Equal(ServiceResultStatus.DBDataException, PMModuleLogic.GetFPM0102_GroutingLine(u, null, line.ToString()).Status);
             Assert.Equal(ServiceResultStatus.FailedCauseInOutAccount, PMModuleLogic.GetFPM0102IData(u, -1).Status);
-            TestDb.Exec(J0Seed.Ins("TP_MST_Account", "AccountID", u.AccountID));
+            TestDb.Exec(GroutingSeed.Ins("TP_MST_Account", "AccountID", u.AccountID));
             DataSet ds = Load(u, null, line.ToString());
             TestDb.Exec("DELETE FROM TP_MST_Account WHERE AccountID = " + u.AccountID);
             Assert.Equal(ServiceResultStatus.FailedCauseInOutAccount, PMModuleLogic.SetFPM0102Data(u, DateTime.Today, ds).Status);
@@ -135,17 +135,17 @@ namespace PMModuleService.Tests
         [Fact]
         public void OutsideDateWindow()
         {
-            SUserInfo u = J0Seed.User();
-            J0Seed.Line(u, "E" + u.UserID);
+            SUserInfo u = GroutingSeed.User();
+            GroutingSeed.Line(u, "E" + u.UserID);
             const string cols = "SettingCode, SettingValue, AccountID";
-            TestDb.Exec(J0Seed.Ins("TP_MST_SystemSetting", cols, "S_PM_021", "1", u.AccountID), J0Seed.Ins("TP_MST_SystemSetting", cols, "S_PM_022", "2", u.AccountID));
+            TestDb.Exec(GroutingSeed.Ins("TP_MST_SystemSetting", cols, "S_PM_021", "1", u.AccountID), GroutingSeed.Ins("TP_MST_SystemSetting", cols, "S_PM_022", "2", u.AccountID));
             ServiceResultEntity r = PMModuleLogic.GetFPM0104SData(u, new FPM0104_SE { GroutingDate = DateTime.Today.AddDays(-1) });
             Assert.Equal(-1, r.OtherStatus);
             Assert.Null(r.Data);
             Assert.NotNull(PMModuleLogic.GetFPM0104SData(u, new FPM0104_SE { GroutingDate = DateTime.Today }).Data);
 
-            Assert.Equal(1, PMModuleLogic.GetFPM0102IData(u, J0Seed.Daily(u, DateTime.Today.AddDays(-1), "x")).Result);
-            r = PMModuleLogic.GetFPM0102IData(u, J0Seed.Daily(u, DateTime.Today.AddDays(-2), "x"));
+            Assert.Equal(1, PMModuleLogic.GetFPM0102IData(u, GroutingSeed.Daily(u, DateTime.Today.AddDays(-1), "x")).Result);
+            r = PMModuleLogic.GetFPM0102IData(u, GroutingSeed.Daily(u, DateTime.Today.AddDays(-2), "x"));
             Assert.Equal(0, r.Result);
             Assert.StartsWith("允许注浆编辑的日期范围", r.Message);
         }

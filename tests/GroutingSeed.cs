@@ -5,8 +5,8 @@ using Brisalin.LANLEVO.PRD.Service.DataModels;
 
 namespace PMModuleService.Tests
 {
-    /// <summary>注浆相关测试（J1-J3）的数据准备</summary>
-    internal static class J0Seed
+    /// <summary>注浆相关测试（注浆过磨查询、注浆日报、注浆绑码共用）的数据准备</summary>
+    internal static class GroutingSeed
     {
         /// <summary>INSERT文（null为NULL，字符串加引号，日期用TO_DATE）</summary>
         public static string Ins(string table, string cols, params object[] vals)

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J21_QASpotCheckTests
+    public class QASpotCheckTests
     {
         /// <summary>
         /// 扫码查状态后保存抽检，以及一步完成的自动抽检
@@ -17,14 +17,14 @@ namespace PMModuleService.Tests
         public void RecordSpotCheck()
         {
             var u = TestDb.NewUser();
-            int p = J18Rows.Proc(u, J18Rows.Line(u), "成检");
-            string b = J18Rows.Code();
-            int id = J18Rows.Piece(u, b, inProc: p);
+            int p = SuspendQARows.Proc(u, SuspendQARows.Line(u), "成检");
+            string b = SuspendQARows.Code();
+            int id = SuspendQARows.Piece(u, b, inProc: p);
 
             var c = PMModuleLogic.CheckQASpotCheck(u, b);
             Assert.Equal(ServiceResultStatus.Succeed, c.Status);
             var row = c.Data.Tables[0].Rows[0];
-            Assert.Equal(new[] { id + "", p + "", "成检" }, J18Rows.Vals(row, "groutingdailydetailid", "procedureid", "procedurename"));
+            Assert.Equal(new[] { id + "", p + "", "成检" }, SuspendQARows.Vals(row, "groutingdailydetailid", "procedureid", "procedurename"));
             var data = new Dictionary<string, object> { ["Remarks"] = "M手工" };
             foreach (string k in new[] { "GroutingDailyDetailID", "ProcedureID", "ProcedureName", "CheckTime" })
             {
@@ -36,9 +36,9 @@ namespace PMModuleService.Tests
             Assert.Equal(p + "", Convert.ToString(a.Data.Tables[0].Rows[0]["procedureid"]));
 
             var saved = TestDb.Query("SELECT * FROM TP_PM_QASpotCheck WHERE CheckTime IS NOT NULL AND AccountID = " + u.AccountID + " ORDER BY Remarks");
-            Assert.Equal(new[] { "A自动", "M手工" }, J18Rows.Col(saved, "Remarks"));
+            Assert.Equal(new[] { "A自动", "M手工" }, SuspendQARows.Col(saved, "Remarks"));
             Assert.All(saved.Rows.Cast<DataRow>(), r => Assert.Equal(new[] { id + "", p + "", "成检", u.UserID + "" },
-                J18Rows.Vals(r, "GroutingDailyDetailID", "ProcedureID", "ProcedureName", "CreateUserID")));
+                SuspendQARows.Vals(r, "GroutingDailyDetailID", "ProcedureID", "ProcedureName", "CreateUserID")));
         }
 
         /// <summary>
@@ -48,11 +48,11 @@ namespace PMModuleService.Tests
         public void SpotCheckStatesOffTheLine()
         {
             var u = TestDb.NewUser();
-            string raw = J18Rows.Code(), handed = J18Rows.Code(), done = J18Rows.Code(), lost = J18Rows.Code();
-            J18Rows.Piece(u, raw, deliver: "0");
-            J18Rows.Piece(u, handed);
-            J18Rows.Piece(u, done);
-            J18Rows.Piece(u, lost);
+            string raw = SuspendQARows.Code(), handed = SuspendQARows.Code(), done = SuspendQARows.Code(), lost = SuspendQARows.Code();
+            SuspendQARows.Piece(u, raw, deliver: "0");
+            SuspendQARows.Piece(u, handed);
+            SuspendQARows.Piece(u, done);
+            SuspendQARows.Piece(u, lost);
             TestDb.Exec($"INSERT INTO TP_PM_FinishedProduct (BarCode, FHUserID) VALUES ('{handed}', {u.UserID})",
                 $"INSERT INTO TP_PM_FinishedProduct (BarCode) VALUES ('{done}')");
 
@@ -67,8 +67,8 @@ namespace PMModuleService.Tests
         public void SpotCheckUnknownBarcode()
         {
             var u = TestDb.NewUser();
-            string b = J18Rows.Code();
-            J18Rows.Piece(TestDb.NewUser(), b);
+            string b = SuspendQARows.Code();
+            SuspendQARows.Piece(TestDb.NewUser(), b);
 
             var c = PMModuleLogic.CheckQASpotCheck(u, b);
             Assert.Equal(ServiceResultStatus.Other, c.Status);

@@ -8,14 +8,14 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J09_GroutingScrapReverseTests
+    public class GroutingScrapReverseTests
     {
         [Fact]
         public void ReverseThenRefuse()
         {
             SUserInfo user = TestDb.NewUser();
-            string barCode = J07Scrap.Detail(user);
-            int id = J07Scrap.Save(user, barCode);
+            string barCode = GroutingScrapRows.Detail(user);
+            int id = GroutingScrapRows.Save(user, barCode);
 
             ClientRequestEntity cre = new ClientRequestEntity();
             cre.Properties["BarCode"] = barCode;
@@ -44,13 +44,13 @@ namespace PMModuleService.Tests
         public void ReverseAgainKeepsEarlierReversal()
         {
             SUserInfo user = TestDb.NewUser();
-            string barCode = J07Scrap.Detail(user);
-            int first = J07Scrap.Save(user, barCode);
+            string barCode = GroutingScrapRows.Detail(user);
+            int first = GroutingScrapRows.Save(user, barCode);
             ClientRequestEntity cre = new ClientRequestEntity();
             cre.Properties["BarCode"] = barCode;
             PMModuleLogic.ReverseGroutingScrapProduct(cre, user);
             TestDb.Exec("UPDATE TP_PM_GroutingScrapProduct SET BackOutTime = TO_DATE('2024-05-08','YYYY-MM-DD') WHERE ScrapProductID = " + first);
-            J07Scrap.Save(user, barCode);
+            GroutingScrapRows.Save(user, barCode);
 
             SUserInfo other = new SUserInfo { UserID = TestDb.NextID(), UserCode = "R" + first, AccountID = user.AccountID };
             Assert.Equal(2, PMModuleLogic.ReverseGroutingScrapProduct(cre, other).Result);

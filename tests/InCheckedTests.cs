@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J14_InCheckedTests
+    public class InCheckedTests
     {
         /// <summary>
         /// 在产盘点明细的“条码:标识:盘点人”（按条码排序）
@@ -29,11 +29,11 @@ namespace PMModuleService.Tests
                 "INSERT INTO TP_PM_InCheckedDetail (InCheckedID, BarCode, InCheckedFlag, CheckedUserID) VALUES (" + id + ", 'A4', 2, 7)",
                 "INSERT INTO TP_PM_InCheckedDetail (InCheckedID, BarCode) VALUES (" + other + ", 'A1')");
 
-            PMModuleLogic.CheckBarcodes(u, J11Rows.Cre("CheckedID", id, "Barcodes", "A1,A3"));
+            PMModuleLogic.CheckBarcodes(u, GBCheckRows.Cre("CheckedID", id, "Barcodes", "A1,A3"));
             string m = ":1:" + u.UserID;
             Assert.Equal(new[] { "A1" + m, "A2:0:", "A3" + m, "A4:2:7" }, Rows(id));
 
-            PMModuleLogic.CheckBarcodes(u, J11Rows.Cre("CheckedID", id));
+            PMModuleLogic.CheckBarcodes(u, GBCheckRows.Cre("CheckedID", id));
             Assert.Equal(new[] { "A1" + m, "A2" + m, "A3" + m, "A4:2:7" }, Rows(id));
             Assert.Equal(new[] { "A1:0:" }, Rows(other));
         }

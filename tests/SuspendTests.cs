@@ -12,9 +12,9 @@ using Xunit;
 namespace PMModuleService.Tests
 {
     /// <summary>
-    /// J18-J22 共用的测试数据
+    /// 挂起、撤销挂起、挂起记录、QA抽检、抽检记录共用的测试数据
     /// </summary>
-    internal static class J18Rows
+    internal static class SuspendQARows
     {
         /// <summary>
         /// 用户（登记到用户表）；account为空时用新账套
@@ -105,7 +105,7 @@ namespace PMModuleService.Tests
         }
     }
 
-    public class J18_SuspendTests
+    public class SuspendTests
     {
         /// <summary>
         /// 取挂起工序、扫码、按工序×产品保存挂起；再次挂起时旧记录被撤销
@@ -113,20 +113,20 @@ namespace PMModuleService.Tests
         [Fact]
         public void SuspendPiecesAtProcedures()
         {
-            var u = J18Rows.User();
-            int line = J18Rows.Line(u);
-            int p1 = J18Rows.Proc(u, line, "成检"), p2 = J18Rows.Proc(u, line, "包装");
-            J18Rows.Proc(u, line, "终点", nodeType: "3");
-            J18Rows.Proc(u, line, "窑炉", modelType: 1);
-            J18Rows.Proc(u, line, "计数", model: "0");
-            J18Rows.Proc(u, J18Rows.Line(u, "0"), "停用线");
+            var u = SuspendQARows.User();
+            int line = SuspendQARows.Line(u);
+            int p1 = SuspendQARows.Proc(u, line, "成检"), p2 = SuspendQARows.Proc(u, line, "包装");
+            SuspendQARows.Proc(u, line, "终点", nodeType: "3");
+            SuspendQARows.Proc(u, line, "窑炉", modelType: 1);
+            SuspendQARows.Proc(u, line, "计数", model: "0");
+            SuspendQARows.Proc(u, SuspendQARows.Line(u, "0"), "停用线");
             var procs = PMModuleLogic.GetSuspendProcedure(u).Data.Tables[0];
-            Assert.Equal(new[] { p1 + "", p2 + "" }, J18Rows.Col(procs, "procedureid"));
+            Assert.Equal(new[] { p1 + "", p2 + "" }, SuspendQARows.Col(procs, "procedureid"));
             Assert.Equal("成检", procs.Rows[0]["procedurename"]);
 
-            string b1 = J18Rows.Code(), b2 = J18Rows.Code();
-            J18Rows.Piece(u, b1, inProc: p1);
-            J18Rows.Piece(u, b2, deliver: "0");
+            string b1 = SuspendQARows.Code(), b2 = SuspendQARows.Code();
+            SuspendQARows.Piece(u, b1, inProc: p1);
+            SuspendQARows.Piece(u, b2, deliver: "0");
             int[] ids = new[] { b1, b2 }.Select(b =>
             {
                 var r = PMModuleLogic.CheckSuspendBarcode(u, b);
@@ -140,7 +140,7 @@ namespace PMModuleService.Tests
             Assert.Equal(4L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(DISTINCT GroutingDailyDetailID || '-' || SuspendProcedureID) FROM TP_PM_ProductSuspend" + acc)));
             var recs = TestDb.Query("SELECT SuspendBatchNo, Remarks, CreateUserID FROM TP_PM_ProductSuspendRecord" + acc);
             Assert.Equal(4, recs.Rows.Count);
-            Assert.Single(J18Rows.Col(recs, "SuspendBatchNo").Distinct());
+            Assert.Single(SuspendQARows.Col(recs, "SuspendBatchNo").Distinct());
             Assert.All(recs.Rows.Cast<DataRow>(), r => Assert.Equal("待定", r["Remarks"]));
 
             // 再次挂起同一组：挂起表仍只一行，旧记录撤销
@@ -159,10 +159,10 @@ namespace PMModuleService.Tests
         public void CheckSuspendBarcodeRefusals()
         {
             var u = TestDb.NewUser();
-            string foreign = J18Rows.Code(), scrapped = J18Rows.Code(), gone = J18Rows.Code();
-            J18Rows.Piece(TestDb.NewUser(), foreign);
-            J18Rows.Piece(u, scrapped, scrap: "1", inProc: TestDb.NextID());
-            J18Rows.Piece(u, gone);
+            string foreign = SuspendQARows.Code(), scrapped = SuspendQARows.Code(), gone = SuspendQARows.Code();
+            SuspendQARows.Piece(TestDb.NewUser(), foreign);
+            SuspendQARows.Piece(u, scrapped, scrap: "1", inProc: TestDb.NextID());
+            SuspendQARows.Piece(u, gone);
 
             var r = PMModuleLogic.CheckSuspendBarcode(u, foreign);
             Assert.Equal(ServiceResultStatus.Other, r.Status);

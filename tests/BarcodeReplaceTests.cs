@@ -9,15 +9,15 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J06_BarcodeReplaceTests
+    public class BarcodeReplaceTests
     {
         /// <summary>
         /// 可替换的在产产品（已交坯，在工序P+日报ID），用户有全部成型线权限；返回日报ID，条码B+日报ID
         /// </summary>
         private static int Piece(SUserInfo u)
         {
-            int d = J04Rows.Daily(u);
-            J04Rows.Detail(u, d, "B" + d, "1", "1");
+            int d = GroutingDailyRows.Daily(u);
+            GroutingDailyRows.Detail(u, d, "B" + d, "1", "1");
             TestDb.Exec("INSERT INTO TP_PC_Procedure (ProcedureID, ProcedureCode, ProcedureName, AccountID) VALUES (" + d + ", 'P" + d + "', 'PN" + d + "', " + u.AccountID + ")",
                 "INSERT INTO TP_PM_InProduction (BarCode, ProcedureID, ProcedureTime) VALUES ('B" + d + "', " + d + ", SYSDATE)",
                 "INSERT INTO TP_MST_UserPurview (UserID, PurviewType, PurviewID) VALUES (" + u.UserID + ", 6, -1)",
@@ -91,7 +91,7 @@ namespace PMModuleService.Tests
             var u = TestDb.NewUser();
             int d = Piece(u);
             string b = "B" + d;
-            J04Rows.Detail(u, d, "U" + d, "1", "1");
+            GroutingDailyRows.Detail(u, d, "U" + d, "1", "1");
 
             // 条码为空或相同
             Assert.Equal(ServiceResultStatus.InvalidParam, Replace(u, " ", "N" + d).Status);

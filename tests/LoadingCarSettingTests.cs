@@ -7,7 +7,7 @@ using Xunit;
 
 namespace PMModuleService.Tests
 {
-    public class J23_LoadingCarSettingTests
+    public class LoadingCarSettingTests
     {
         [Fact]
         public void SettingsAndPlateLimit()
@@ -23,11 +23,11 @@ namespace PMModuleService.Tests
                 "INSERT INTO TP_MST_SystemSetting (SettingCode, SettingValue, AccountID) VALUES ('S_PM_011', '9', " + TestDb.NextID() + ")",
                 "INSERT INTO TP_MST_Goods (GoodsID, PlateLimitNum) VALUES (" + g + ", 12)");
 
-            ServiceResultEntity r = PMModuleLogic.GetFinishedLoadingCarSetting(u, J11Rows.Cre("GoodsID", g));
+            ServiceResultEntity r = PMModuleLogic.GetFinishedLoadingCarSetting(u, GBCheckRows.Cre("GoodsID", g));
             Assert.Equal(12m, r.Result);
             Assert.Equal(new[] { "S_PM_011=1", "S_PM_012=2", "S_PM_013=3" },
                 r.Data.Tables[0].Rows.Cast<DataRow>().Select(d => d["settingcode"] + "=" + d["settingvalue"]).OrderBy(s => s));
-            Assert.Null(PMModuleLogic.GetFinishedLoadingCarSetting(u, J11Rows.Cre("GoodsID", TestDb.NextID())).Result);
+            Assert.Null(PMModuleLogic.GetFinishedLoadingCarSetting(u, GBCheckRows.Cre("GoodsID", TestDb.NextID())).Result);
         }
     }
 }
