@@ -375,7 +375,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 WHERE UP.PurviewType = '6'
                   AND (UP.PurviewID = -1 OR UP.PurviewID = TP_PM_GroutingDaily.GroutingLineID)
                   AND UP.UserId = :UPUserId)
-   AND ValueFlag = '" + 1 + "'";
+   AND ValueFlag = '" + (int)Constant.ValueFlag.Valid + "'";
                 OracleParameter[] paramList = new OracleParameter[]
                             {
                                 new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingRow["GroutingDailyID"], ParameterDirection.Input),

@@ -240,7 +240,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                           + "       IP.ProcedureTime,"
                           + "       GDD.IsPublicBody,"
                           + "       GDD.DeliverTime AS DMCreateTime,"
-                          + "       (SELECT listagg(to_char(PDW.UserCode), ',')  within GROUP(ORDER BY PDW.ProductionDataID) FROM TP_PM_ProductionData PDW WHERE PDW.BarCode = GDD.BarCode AND PDW.ValueFlag = '" + 1 + "')  AS WorkUserCodes,"
+                          + "       (SELECT listagg(to_char(PDW.UserCode), ',')  within GROUP(ORDER BY PDW.ProductionDataID) FROM TP_PM_ProductionData PDW WHERE PDW.BarCode = GDD.BarCode AND PDW.ValueFlag = '" + (int)ValueFlag.Valid + "')  AS WorkUserCodes,"
                           + "       (SELECT listagg(to_char(BCR.BarCode), ',')  within GROUP(ORDER BY BCR.CREATETIME) FROM TP_PM_BarCodeRecord BCR WHERE BCR.FinalBarCode = GDD.BarCode)  AS BarCodeRecord "
                           + " FROM TP_PM_GroutingDaily GD INNER JOIN TP_PM_GroutingDailyDetail GDD"
                           + "    ON GD.GroutingDailyID = GDD.GroutingDailyID INNER JOIN TP_MST_GMouldType GMT"
@@ -251,7 +251,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                           + "  LEFT JOIN TP_PC_Procedure P"
                           + "    ON P.ProcedureID = IP.ProcedureID"
                           + "  WHERE GD.AccountID = :AccountID"
-                          + "   AND GD.ValueFlag = '" + 1 + "'"
+                          + "   AND GD.ValueFlag = '" + (int)ValueFlag.Valid + "'"
                           + "   AND LENGTH(GDD.BarCode) > 0";
 
             return strSQL;

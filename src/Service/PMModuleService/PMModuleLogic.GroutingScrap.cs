@@ -260,7 +260,7 @@ VALUES
 
                     OracleParameter[] opDetailUpdate =
                     {
-                         new OracleParameter(":ScrapFlag", OracleDbType.Char, 1, ParameterDirection.Input),
+                         new OracleParameter(":ScrapFlag", OracleDbType.Char, (int)ScrapFlag.Scrap, ParameterDirection.Input),
                         new OracleParameter(":SReasonID", OracleDbType.NVarchar2, cre.Properties["ScrapRreasonID"], ParameterDirection.Input),
                         new OracleParameter(":AccountID", OracleDbType.Int32, userInfo.AccountID, ParameterDirection.Input),
                          new OracleParameter(":ScrapType", OracleDbType.Char, cre.Properties["ScrapType"], ParameterDirection.Input),

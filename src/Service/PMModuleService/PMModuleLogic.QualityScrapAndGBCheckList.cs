@@ -53,7 +53,7 @@ namespace Brisalin.LANLEVO.PRD.Service.PMModuleService
                 sSql = @"SELECT GroutingDailyID " +
                                    @"  FROM TP_PM_GroutingDaily WHERE GroutingDailyID = :GroutingDailyID " +
                                    @"   AND OPTimeStamp = :OPTimeStamp " +
-                                   @"   AND ValueFlag = '" + 1 + @"'";
+                                   @"   AND ValueFlag = '" + (int)Constant.ValueFlag.Valid + @"'";
 
                 var groutingDailyID = dbTransaction.GetSqlResultToObj(sSql, new OracleParameter[]{
                     new OracleParameter(":GroutingDailyID", OracleDbType.Int32, groutingDailyRow["GroutingDailyID"], ParameterDirection.Input),
