@@ -4,7 +4,7 @@
 -- Loaded after stubs/oracle.sql (search_path oracompat, pg_catalog, public), so every object is
 -- created in public explicitly. Names are unquoted (folded to lower case), as Oracle's are upper.
 -- Types: Oracle DATE -> timestamp(0); ids -> int; flags that C# reads as strings -> char(1);
--- flags that the code also compares with numbers -> smallint (db.md 1.5, C6-C11). GDD.SReasonID (int) is
+-- flags that the code also compares with numbers -> smallint. GDD.SReasonID (int) is
 -- also set from an NVarchar2 bind: that relies on stubs/oracle.sql's varchar->integer assignment cast.
 
 CREATE SEQUENCE public.SEQ_PC_ClassesSetting_ID;
